@@ -1,0 +1,13 @@
+using TORMETO.BaseFramework.Common;
+
+namespace TORMETO.BaseFramework
+{
+    public class BECommonSystemUserPublicKeyCondition : BEConditionBase
+    {
+        public BEConditionString SystemUserId { get; } = new BEConditionString(BECommonSystemUserPublicKey.SystemUserIdCaption, 90);
+
+        public BEConditionString Sid { get; } = new BEConditionString(BECommonSystemUserPublicKey.SidCaption, BECommonSystemUserPublicKey.SidLength);
+
+        public BEConditionString ComputerId { get; } = new BEConditionString(BECommonSystemUserPublicKey.ComputerIdCaption, BECommonSystemUserPublicKey.ComputerIdLength);
+    }
+}
