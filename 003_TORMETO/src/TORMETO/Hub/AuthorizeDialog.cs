@@ -36,8 +36,8 @@ namespace TORMETO.Hub
             TextBoxEndpoint.DataBindings.Add(nameof(TextBoxEndpoint.Text), HubClient, nameof(TORMETOHubClient.Endpoint));
             ButtonLogin.DataBindings.Add(nameof(ButtonLogin.Text), this, nameof(ButtonCaption));
             CheckBoxPersistentCancel.DataBindings.Add(nameof(CheckBoxPersistentCancel.Checked), this, nameof(IsPersistentCancel), false, DataSourceUpdateMode.OnPropertyChanged);
-            ButtonLogin.DataBindings.Add(nameof(ButtonLogin.Enabled), this, nameof(IsWaiting), new ReverseBoolConverter(), DataSourceUpdateMode.OnPropertyChanged);
-            CheckBoxPersistentCancel.DataBindings.Add(nameof(CheckBoxPersistentCancel.Enabled), this, nameof(IsWaiting), new ReverseBoolConverter(), DataSourceUpdateMode.OnPropertyChanged);
+            ButtonLogin.DataBindings.Add(nameof(ButtonLogin.Enabled), this, nameof(IsWaiting), true, DataSourceUpdateMode.Never).Format += (s, e) => e.Value = !(bool)e.Value;
+            CheckBoxPersistentCancel.DataBindings.Add(nameof(CheckBoxPersistentCancel.Enabled), this, nameof(IsWaiting), true, DataSourceUpdateMode.Never).Format += (s, e) => e.Value = !(bool)e.Value;
 
             CheckBoxPersistentCancel.Visible = persistentCancelVisible;
         }

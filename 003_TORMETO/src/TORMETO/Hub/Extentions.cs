@@ -232,6 +232,23 @@ namespace TORMETO.Hub
             return JsonConvert.DeserializeObject<T>(token.ToString());
         }
 
+        /// <summary>
+        /// JSON オブジェクトの子を名前で取得し、無いか型が違う場合は defaultValue（null なら空のオブジェクト）を追加して返します。
+        /// </summary>
+        /// <typeparam name="T">子の型。</typeparam>
+        /// <param name="token">親の JSON オブジェクト。</param>
+        /// <param name="name">子の名前。</param>
+        /// <param name="defaultValue">無い場合に追加する値。</param>
+        /// <returns>親に格納されている子。</returns>
+        public static T Property<T>(this JToken token, string name, T defaultValue) where T : JToken
+        {
+            if (token[name] is T value)
+                return value;
+
+            token[name] = (JToken)defaultValue ?? new JObject();
+            return (T)token[name];
+        }
+
     }
 
 }

@@ -43,7 +43,7 @@ namespace TORMETO.Hub
                 if (!enableHubApiInternalErrorRetry)
                     innerHandler = new HttpRetryHandler(handler);
                 else
-                    innerHandler = new HubApiRetryHandler(new HttpRetryHandler(handler));
+                    innerHandler = new HttpRetryHandler(new HubApiRetryHandler(handler));
 
                 client = new HttpClient(handler: innerHandler)
                 {

@@ -441,7 +441,7 @@ namespace TORMETO.Hub
             HttpListener listener = null;
             try
             {
-                var code_verifier = OpenIdUtility.CreateRandomUrlSafeBase64String(128);//ユーザごと変える
+                var code_verifier = OpenIdUtility.CreateRandomUrlSafeBase64String(96);//ユーザごと変える (96 バイトは 128 文字: RFC 7636 の上限)
                 var code_challenge = OpenIdUtility.CreateCodeChallenge(code_verifier);
                 var nonce = OpenIdUtility.CreateRandomUrlSafeBase64String(32);
                 var stateString = OpenIdUtility.CreateRandomUrlSafeBase64String(12);//ユーザごと変える
