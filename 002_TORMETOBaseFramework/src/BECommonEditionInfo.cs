@@ -1,0 +1,12 @@
+using System;
+
+namespace TORMETO.BaseFramework
+{
+    /// <summary>
+    /// アプリケーションのエディション情報です。
+    /// </summary>
+    [Serializable]
+    public class BECommonEditionInfo : BusinessEntityBase
+    {
+    }
+}
