@@ -116,7 +116,7 @@ namespace TORMETO.BaseFramework
             {
                 return false;
             }
-            string versionPattern = @"^[0-9]+.[0-9]+$";
+            string versionPattern = @"^[0-9]+\.[0-9]+$";
             if (!Regex.IsMatch(this.Version, versionPattern))
             {
                 return false;
