@@ -379,7 +379,7 @@ namespace EDocConvert
         /// <param name="index">列の索引。</param>
         /// <param name="defaultValue">指定した index の列の値列挙体に変換できない場合に返される既定値。</param>
         /// <returns>指定した index の列の値列挙体に変換した値。または 既定値。</returns>
-        public static TEnum GetEnum<TEnum>(this IDataReader reader, int index, TEnum defaultValue) where TEnum : struct
+        public static TEnum GetEnum<TEnum>(this IDataReader reader, int index, TEnum defaultValue = default(TEnum)) where TEnum : struct
         {
             if (reader == null)
                 throw new ArgumentNullException(nameof(reader));

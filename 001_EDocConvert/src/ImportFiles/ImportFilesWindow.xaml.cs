@@ -48,7 +48,7 @@ namespace EDocConvert.ImportFiles
 			Messenger.Default.Unregister<string>(this);
 
 			// ロガーを閉じる
-			Logger.GetImportFilesLogger(initialize: false).Close();
+			Logger.GetImportFilesLogger(createNew: false).Close();
 
 			// 後始末
 			ImportFilesContext.Instance.Clear();

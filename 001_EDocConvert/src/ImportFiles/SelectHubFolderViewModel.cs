@@ -139,7 +139,7 @@ namespace EDocConvert.ImportFiles
 
 		private async Task RefreshHubFoldersAsync()
 		{
-			var logger = Logger.GetImportFilesLogger(initialize: false);
+			var logger = Logger.GetImportFilesLogger(createNew: false);
 			var context = ImportFilesContext.Instance;
 
 			// ----------------------------------------------------------------------------------------

@@ -59,13 +59,13 @@ namespace EDocConvert.Models
         public TORMETO.BaseFramework.KoyomiMode CompanyKoyomi { get; set; }
 
         // CompanyTermStart を表示用文字列にフォーマットする
-        public string FormatTermStart(TORMETO.BaseFramework.IntDateDisplayStyle style)
+        public string FormatTermStart(TORMETO.BaseFramework.IntDateDisplayStyle style = TORMETO.BaseFramework.IntDateDisplayStyle.Slash)
         {
             return CompanyTermStart.ToDisplayString(CompanyKoyomi, style);
         }
 
         // CompanyTermEnd を表示用文字列にフォーマットする
-        public string FormatTermEnd(TORMETO.BaseFramework.IntDateDisplayStyle style)
+        public string FormatTermEnd(TORMETO.BaseFramework.IntDateDisplayStyle style = TORMETO.BaseFramework.IntDateDisplayStyle.Slash)
         {
             return CompanyTermEnd.ToDisplayString(CompanyKoyomi, style);
         }
