@@ -23,7 +23,7 @@ namespace EDocConvert.CertifyServiceReference
     /// login2 の結果
     /// </summary>
     [System.Serializable]
-    [System.Xml.Serialization.XmlType(Namespace = "http://certify.service/xsd")]
+    [System.Xml.Serialization.XmlType(Namespace = "urn:TormetoCertService")]
     public partial class LoginResult2
     {
         /// <summary>アプリケーションサービスの URL</summary>
@@ -45,7 +45,7 @@ namespace EDocConvert.CertifyServiceReference
     /// <summary>
     /// 認証サービスのポート
     /// </summary>
-    [System.ServiceModel.ServiceContract(Namespace = "http://certify.service", ConfigurationName = "CertifyServiceReference.CertifyPortType")]
+    [System.ServiceModel.ServiceContract(Namespace = "urn:TormetoCertService", ConfigurationName = "CertifyServiceReference.CertifyPortType")]
     public interface CertifyPortType
     {
         /// <summary>認証クッキーでログインします。</summary>
