@@ -51,7 +51,7 @@ namespace TORMETO.BaseFramework
         }
 
         /// <summary>整数から日付へ変換します。</summary>
-        public static explicit operator IntDate(int value) => new IntDate(value);
+        public static implicit operator IntDate(int value) => new IntDate(value);
 
         /// <summary>日付から yyyyMMdd 形式の整数へ変換します。</summary>
         public static explicit operator int(IntDate value) => value.m_Value;
