@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Xml.Linq;
+using System.Xml.Serialization;
 
 namespace TORMETO.BaseFramework
 {
@@ -12,54 +12,84 @@ namespace TORMETO.BaseFramework
     [Serializable]
     public class BECommonEditionInfo : BusinessEntityBase
     {
-        /// <summary>
-        /// 全製品に共通のオプションのライセンス テンプレート。
-        /// </summary>
-        public static List<BECommonOptionLicenseTemplate> OptionLicenseTemplates { get; } = new List<BECommonOptionLicenseTemplate>();
+        /// <summary>ライセンスファイル名（アプリケーションデータの「@{AppAlias}」フォルダーに置く XML）</summary>
+        private const string LicenseFileName = "TORMETO.Edition.lic";
 
-        /// <summary>
-        /// モジュール名ごとのオプションのライセンス テンプレート。
-        /// </summary>
-        public static Dictionary<string, List<BECommonOptionLicenseTemplate>> ModuleOptionLicenseTemplates { get; } = new Dictionary<string, List<BECommonOptionLicenseTemplate>>();
+        /// <summary>エディション・モジュールのライセンスキーの雛形（<see cref="LicenseKeyEvaluator"/> の書式）</summary>
+        private const string LicenseTemplate = "CCCC-XXXX-XXXX-XXXX";
 
-        /// <summary>
-        /// エディション（SaaS、Standard など）の別名。
-        /// </summary>
+        /// <summary>ライセンスが無いことを表すライセンスキー</summary>
+        public const string NullLicense = "";
+
+        /// <summary>全エディション共通のオプションサービスのライセンス雛形（この製品には定義がありません）</summary>
+        public static readonly List<BECommonOptionLicenseTemplate> OptionLicenseTemplates = new List<BECommonOptionLicenseTemplate>();
+
+        /// <summary>モジュール名ごとのオプションサービスのライセンス雛形（この製品には定義がありません）</summary>
+        public static readonly Dictionary<string, List<BECommonOptionLicenseTemplate>> ModuleOptionLicenseTemplates = new Dictionary<string, List<BECommonOptionLicenseTemplate>>();
+
+        /// <summary>アプリケーション識別ID</summary>
+        public string AppId { get; set; }
+
+        /// <summary>AppAlias</summary>
         public string AppAlias { get; set; }
 
-        /// <summary>
-        /// 利用許諾されたモジュール。
-        /// </summary>
+        /// <summary>オプション（モジュール必須の場合は "ModuleRequired"）</summary>
+        public string Options { get; set; }
+
+        /// <summary>ライセンスキー</summary>
+        public string License { get; set; }
+
+        /// <summary>モジュールのライセンス</summary>
         public List<BECommonModuleInfo> Modules { get; set; } = new List<BECommonModuleInfo>();
 
-        private static string GetLicenseDirectory(string appId)
-            => Path.Combine(Tool.GetUserAppDataPath(appId, Environment.SpecialFolder.CommonApplicationData), "License");
+        /// <summary>ライセンスの状態（<see cref="ValidateLicense"/> が決めます）</summary>
+        [XmlIgnore]
+        public EditionStatus Status { get; set; }
 
-        /// <summary>
-        /// アプリケーションのライセンス ファイル（[共通アプリケーション データ]\TORMETO\[appId]\License\*.lic）があるかどうかを返します。
-        /// </summary>
-        public static bool ExistsLicenseFile(string appId) => GetLicenseFiles(appId).Any();
+        /// <summary>アプリケーションのライセンスファイルが存在するかどうかを返します。</summary>
+        public static bool ExistsLicenseFile(string appId) => GetLicenseFiles(appId).Length > 0;
 
-        /// <summary>
-        /// アプリケーションのライセンス ファイルのパスを返します。
-        /// </summary>
-        public static IEnumerable<string> GetLicenseFiles(string appId)
+        /// <summary>アプリケーションのライセンスファイル（AppAlias ごと）のパスを返します。</summary>
+        public static string[] GetLicenseFiles(string appId)
         {
-            var directory = GetLicenseDirectory(appId);
-            return Directory.Exists(directory) ? Directory.GetFiles(directory, "*.lic") : new string[0];
+            var path = Tool.GetUserAppDataPath(appId, Environment.SpecialFolder.CommonApplicationData);
+            if (!Directory.Exists(path)) return new string[0];
+
+            return Directory.GetDirectories(path, "@*").Select(x => Path.Combine(x, LicenseFileName)).Where(File.Exists).ToArray();
         }
 
-        /// <summary>
-        /// ライセンス ファイル（<c>&lt;EditionInfo AppAlias="…"&gt;&lt;Module Name="…" /&gt;&lt;/EditionInfo&gt;</c>）を読み込みます。
-        /// </summary>
+        /// <summary>ライセンスファイルを読み込み、ライセンスを検証した状態で返します。</summary>
         public static BECommonEditionInfo FromFile(string path)
         {
-            var root = XDocument.Load(path).Root;
-            return new BECommonEditionInfo
+            using (var stream = File.OpenRead(path))
             {
-                AppAlias = (string)root.Attribute("AppAlias"),
-                Modules = root.Elements("Module").Select(x => new BECommonModuleInfo { ModuleName = (string)x.Attribute("Name") }).ToList(),
-            };
+                var edition = (BECommonEditionInfo)new XmlSerializer(typeof(BECommonEditionInfo)).Deserialize(stream);
+                edition.ValidateLicense();
+                return edition;
+            }
         }
+
+        /// <summary>エディションと各モジュールのライセンスキーを検証し、<see cref="Status"/> を決めます。</summary>
+        public void ValidateLicense()
+        {
+            foreach (var module in this.Modules)
+            {
+                module.Status = CalculateCalCount(module.License) > 0 ? EditionStatus.Valid : EditionStatus.Invalid;
+            }
+            this.Status = CalculateCalCount(this.License) > 0 ? EditionStatus.Valid : EditionStatus.Invalid;
+        }
+
+        /// <summary>
+        /// 同時利用ライセンス数を返します。無効なエディションは 0、モジュールがある場合は有効なモジュールの最大数です。
+        /// </summary>
+        public int CalculateCalCount()
+        {
+            if (this.Status != EditionStatus.Valid) return 0;
+            if (this.Modules.Count == 0) return CalculateCalCount(this.License);
+
+            return this.Modules.Where(x => x.Status == EditionStatus.Valid).Select(x => CalculateCalCount(x.License)).DefaultIfEmpty(0).Max();
+        }
+
+        private static int CalculateCalCount(string license) => new LicenseKeyEvaluator(LicenseTemplate).CalculateCalCount(license);
     }
 }
