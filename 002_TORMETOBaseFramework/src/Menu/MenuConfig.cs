@@ -6,7 +6,7 @@ namespace TORMETO.BaseFramework.Menu
     /// <summary>
     /// メニュー構成（<c>TORMETO.Menu.config</c>）のアプリケーション情報です。
     /// </summary>
-    public class MenuConfig
+    public partial class MenuConfig
     {
         /// <summary>
         /// アプリケーションのアイコン ファイル（.ico）のパスを取得または設定します。
