@@ -9,13 +9,13 @@ namespace TORMETO.BaseFramework
     /// 環境設定ファイル（<c>CommonProfile.config</c>、<c>TORMETO.Application.config</c> など）を読み取ります。
     /// </summary>
     /// <remarks>
-    /// ファイルは次の形式の XML です。ファイル、セクション、エントリが無い場合は値の無いエントリとして扱います。
+    /// ファイルは <see cref="ApplicationConfigReader"/> と同じ形式の XML です。ファイル、セクション、エントリが無い場合は値の無いエントリとして扱います。
     /// <code>
-    /// &lt;Profile&gt;
-    ///   &lt;Section Name="ServiceManager"&gt;
-    ///     &lt;Entry Name="NetworkAvailableTimeout" Value="10" /&gt;
+    /// &lt;configuration&gt;
+    ///   &lt;Section name="ServiceManager"&gt;
+    ///     &lt;Entry key="NetworkAvailableTimeout"&gt;10&lt;/Entry&gt;
     ///   &lt;/Section&gt;
-    /// &lt;/Profile&gt;
+    /// &lt;/configuration&gt;
     /// </code>
     /// </remarks>
     public class ProfileSettings : IDisposable
@@ -30,9 +30,9 @@ namespace TORMETO.BaseFramework
         {
             if (string.IsNullOrEmpty(path)) throw new ArgumentException($"{nameof(path)} を NULL または空にすることはできません。", nameof(path));
 
-            m_Root = File.Exists(path) ? XDocument.Load(path).Root : new XElement("Profile");
+            m_Root = File.Exists(path) ? XDocument.Load(path).Root : new XElement("configuration");
             Sections = new ProfileCollection<ProfileSection>(name => new ProfileSection(
-                m_Root?.Elements("Section").FirstOrDefault(x => (string)x.Attribute("Name") == name)));
+                m_Root?.Elements("Section").FirstOrDefault(x => (string)x.Attribute("name") == name)));
         }
 
         /// <summary>
@@ -88,7 +88,7 @@ namespace TORMETO.BaseFramework
         internal ProfileSection(XElement element)
         {
             Entries = new ProfileCollection<ProfileEntry>(name => new ProfileEntry(
-                (string)element?.Elements("Entry").FirstOrDefault(x => (string)x.Attribute("Name") == name)?.Attribute("Value")));
+                (string)element?.Elements("Entry").FirstOrDefault(x => (string)x.Attribute("key") == name)));
         }
 
         /// <summary>
