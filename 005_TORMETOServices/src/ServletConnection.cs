@@ -32,9 +32,9 @@ namespace TORMETO.Services
 
         public ServletResult ExecuteWebRequest(ServletCommand servletCommand)
         {
-            HttpWebRequest request = CreateRequest(servletCommand);
             try
             {
+                HttpWebRequest request = CreateRequest(servletCommand);
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 {
                     var result = ParseResponse(response);
