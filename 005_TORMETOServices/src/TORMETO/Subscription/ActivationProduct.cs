@@ -14,6 +14,9 @@ namespace TORMETO.Subscription
         /// <summary>製品の英語名称を取得または設定します。</summary>
         public string AppName { get; set; }
 
+        /// <summary>セットアップモードを取得または設定します。</summary>
+        public string SetupMode { get; set; }
+
         /// <summary>ライセンス管理製品かどうかを取得または設定します。</summary>
         public bool IsLicenseManagerTarget { get; set; }
 
