@@ -125,5 +125,16 @@ namespace TORMETO.BaseFramework
         /// </summary>
         /// <param name="defaultValue">エントリが無いか、整数でない場合の値。</param>
         public int GetInt(int defaultValue) => int.TryParse(m_Value, out var value) ? value : defaultValue;
+
+        /// <summary>
+        /// 値を列挙型（名前または数値）で取得します。エントリが無い場合は null（複数の設定ファイルを重ねるとき、前のファイルの値を残すため）。
+        /// </summary>
+        /// <param name="defaultValue">列挙型の名前でも数値でもない場合の値。</param>
+        public object GetEnum<T>(T defaultValue) where T : Enum
+        {
+            if (string.IsNullOrEmpty(m_Value)) return null;
+            try { return (T)Enum.Parse(typeof(T), m_Value.Trim(), true); }
+            catch (ArgumentException) { return defaultValue; }
+        }
     }
 }
