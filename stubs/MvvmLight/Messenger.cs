@@ -40,7 +40,7 @@ namespace GalaSoft.MvvmLight.Messaging
             Action<TMessage>[] actions;
             lock (m_Registrations)
             {
-                actions = m_Registrations.Select(r => r.Value).OfType<Action<TMessage>>().ToArray();
+                actions = m_Registrations.Where(r => r.Value.GetType() == typeof(Action<TMessage>)).Select(r => (Action<TMessage>)r.Value).ToArray();
             }
 
             foreach (var action in actions)
@@ -56,7 +56,7 @@ namespace GalaSoft.MvvmLight.Messaging
         {
             lock (m_Registrations)
             {
-                m_Registrations.RemoveAll(r => ReferenceEquals(r.Key, recipient) && r.Value is Action<TMessage>);
+                m_Registrations.RemoveAll(r => ReferenceEquals(r.Key, recipient) && r.Value.GetType() == typeof(Action<TMessage>));
             }
         }
     }
