@@ -14,7 +14,7 @@ namespace EDocConvert.Tests {
 	public class ServicesTests {
 
 		/// <summary>認証サービス、パスワード サーブレット、メンテナンス情報の代わりに 127.0.0.1 で答える素朴なサーバー。</summary>
-		sealed class StandIn : IDisposable {
+		internal sealed class StandIn : IDisposable {
 			readonly HttpListener m_Listener = new HttpListener();
 			public string Url { get; }
 			public string CertUrl => Url + "TormetoCertService/services/Certify";
@@ -40,7 +40,7 @@ namespace EDocConvert.Tests {
 		}
 
 		/// <summary>SOAP 要求の操作名と本文の要素を渡し、返された return 要素の中身を SOAP 応答にする。</summary>
-		static Func<HttpListenerRequest, HttpListenerResponse, string> Soap( Func<string, XElement, string> answer ) => ( request, response ) => {
+		internal static Func<HttpListenerRequest, HttpListenerResponse, string> Soap( Func<string, XElement, string> answer ) => ( request, response ) => {
 			var operation = request.Headers[ "SOAPAction" ].Trim( '"' ).Substring( "urn:".Length );
 			var body = XDocument.Load( request.InputStream ).Descendants().First( x => x.Name.LocalName == "Body" );
 			response.ContentType = "text/xml; charset=utf-8";
@@ -49,7 +49,7 @@ namespace EDocConvert.Tests {
 			return $"<soap:Envelope xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'><soap:Body>{content}</soap:Body></soap:Envelope>";
 		};
 
-		static string Arg( XElement body, string name ) => body.Descendants().First( x => x.Name.LocalName == name ).Value;
+		internal static string Arg( XElement body, string name ) => body.Descendants().First( x => x.Name.LocalName == name ).Value;
 
 		class Session : ICertClientSession {
 			public string CertUrl, AppUrl;
