@@ -86,7 +86,7 @@ namespace EDocConvert.Tests {
 			}
 		}
 
-		class AppConfig : ApplicationConfigReader {
+		class AppConfig : TORMETO.BaseFramework.ApplicationConfigReader {
 			readonly string m_Id;
 			public AppConfig( string appId ) => m_Id = appId;
 			public override string AppId => m_Id;
@@ -124,11 +124,11 @@ namespace EDocConvert.Tests {
 			cache.GetType().GetMethod( "Clear" ).Invoke( cache, null );
 			Directory.CreateDirectory( Path.Combine( AppData, "@SaaS" ) );
 			File.WriteAllText( Path.Combine( AppData, "@SaaS", "TORMETO.Edition.lic" ), $"<BECommonEditionInfo><AppId>{m_AppId}</AppId><AppAlias>SaaS</AppAlias></BECommonEditionInfo>" );
-			ApplicationConfigReader.s_ApplicationConfigReader = new AppConfig( m_AppId );
+			TORMETO.BaseFramework.ApplicationConfigReader.s_ApplicationConfigReader = new AppConfig( m_AppId );
 			try {
 				return new ServiceInstance { Session = new WebServiceSession(), ServiceId = "11user", ServicePassword = "pw" };
 			} finally {
-				ApplicationConfigReader.s_ApplicationConfigReader = null;
+				TORMETO.BaseFramework.ApplicationConfigReader.s_ApplicationConfigReader = null;
 			}
 		}
 
