@@ -118,6 +118,48 @@ namespace EDocConvert.Tests {
 		}
 
 		[Fact]
+		public void ServiceHelper_CertifyIsRefusedDuringRunningMaintenance() {
+			var userId = Guid.NewGuid().ToString();
+			using var server = new StandIn( ( request, response ) => {
+				if( request.HttpMethod == "GET" ) {
+					response.ContentType = "application/json";
+					return $"[{{\"needAppClose\":true,\"startDateTime\":\"{DateTime.Now.AddHours( -1 ):yyyy/MM/dd HH:mm:ss}\",\"endDateTime\":\"2999/01/01 09:00:00\"}}]";
+				}
+				return Soap( ( operation, body ) => operation switch {
+					"login2" => $"<serviceUserID>{userId}</serviceUserID><certDate>{DateTime.Today:yyyyMMdd}</certDate><certTokenID>t</certTokenID><status>1</status><validateSession>true</validateSession>",
+					"getServiceUser" => $"<serviceUser><serviceuserid>{userId}</serviceuserid></serviceUser><validateSession>true</validateSession>",
+					"getServiceApp2" => $"<serviceApp2><appid>{Arg( body, "appID" )}</appid><appInfo2/><serviceUser2><servicevalid>1</servicevalid><appserver2/></serviceUser2><serviceappvalid>1</serviceappvalid></serviceApp2>",
+					_ => "1",
+				} )( request, response );
+			} );
+			// プログラムの環境設定と、アクセス試験が接続する PostgreSQL のデータベース（pg_catalog）を用意する
+			var config = System.IO.Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "TORMETO.Application.config" );
+			System.IO.File.WriteAllText( config, "<configuration><Section name='ProgramEnvironment'><Entry key='AppId'>TEST</Entry><Entry key='AppAlias'>SaaS</Entry></Section></configuration>" );
+			const string pg = "http://postgres:postgres@127.0.0.1:5432/";
+			Sql( "postgres", "DROP DATABASE IF EXISTS pg_catalog WITH (FORCE)" );
+			Sql( "postgres", "CREATE DATABASE pg_catalog" );
+			try {
+				ServiceHelper.AppId = "TEST";
+				ServiceHelper.UIInteractive = false;
+				typeof( ServiceUserSelector ).GetProperty( "SelectedSession" ).SetValue( ServiceUserSelector.Instance, new Session { CertUrl = server.CertUrl, AppUrl = pg } );
+				var error = Assert.Throws<TormetoServiceException>( () => ServiceHelper.Certify( "ID=11user;Pass=pw" ) );
+				Assert.Contains( "現在サービスメンテナンス中のためご利用いただけません。" + Environment.NewLine + "メンテナンス終了予定時刻 : 2999/01/01 09:00:00", error.Message );
+				ServiceHelper.Uninitialize();
+			} finally {
+				System.IO.File.Delete( config );
+				Sql( "postgres", "DROP DATABASE pg_catalog WITH (FORCE)" );
+			}
+
+			void Sql( string database, string sql ) {
+				using var connection = new Saas2Connection( new Saas2ConnectionStringBuilder { Url = pg, Database = database }.ToString() );
+				connection.Open();
+				using var command = connection.CreateCommand();
+				command.CommandText = sql;
+				command.ExecuteNonQuery();
+			}
+		}
+
+		[Fact]
 		public void PasswordClient_GetsTypeAndChangesPasswordOverServletCookies() {
 			string newPassword = null;
 			using var server = new StandIn( ( request, response ) => {
