@@ -29,9 +29,13 @@ namespace EDocConvert.Tests {
 				Task.Run( async () => {
 					while( true ) {
 						var context = await m_Listener.GetContextAsync();
-						var body = Encoding.UTF8.GetBytes( handle( context.Request, context.Response ) );
-						context.Response.OutputStream.Write( body, 0, body.Length );
-						context.Response.Close();
+						try {
+							var body = Encoding.UTF8.GetBytes( handle( context.Request, context.Response ) );
+							context.Response.OutputStream.Write( body, 0, body.Length );
+							context.Response.Close();
+						} catch( Exception ) {
+							context.Response.Abort(); // 答えられない要求は接続を切り、次の要求を待つ
+						}
 					}
 				} );
 			}
