@@ -114,7 +114,7 @@ namespace EDocConvert.RewriteLinkUrls
 		/// </summary>
 		/// <param name="databaseName">データベース名</param>
 		/// <returns></returns>
-		public DbConnection CreateConnection(string databaseName)
+		public DbConnection CreateConnection(string databaseName = null)
 		{
 			var app = SelectedApplication;
 			if (app == null)

@@ -270,7 +270,7 @@ namespace EDocConvert.RewriteLinkUrls
             catch (Exception ex)
             {
                 this.IsBusy = false;
-                ShowErrorMessageBox(exception: ex);
+                ShowErrorMessageBox(null, exception: ex);
             }
         }
 

@@ -29,7 +29,7 @@ namespace EDocConvert.RewriteLinkUrls
             this.Loaded -= this.OnLoaded;
             var viewModel = (VerifyReadyViewModel)this.DataContext;
 
-            _ = viewModel.StartPrepareAsync();
+            viewModel.StartPrepareAsync();
         }
     }
 }

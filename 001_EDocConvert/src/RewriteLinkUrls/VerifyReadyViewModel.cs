@@ -375,45 +375,21 @@ namespace EDocConvert.RewriteLinkUrls
             {
                 using var tran = connection.BeginTransaction();
 
-                using var fs = new FileStream(sourceFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                using var sr = new StreamReader(fs, true);
-                var config = new CsvHelper.Configuration.CsvConfiguration(CultureInfo.InvariantCulture)
+                foreach (var item in ImportedFile.ReadAll(sourceFileName, cancellationToken))
                 {
-                    TrimOptions = CsvHelper.Configuration.TrimOptions.Trim | CsvHelper.Configuration.TrimOptions.InsideQuotes,
-                    WhiteSpaceChars = new char[] { ' ', '\u3000', '\t' },   // Trim 前に除去すべき文字
-                    IgnoreBlankLines = true
-                };
-                using var csv = new CsvHelper.CsvReader(sr, config);
-
-                // ヘッダー部
-                csv.Read();
-                csv.ReadHeader();
-
-                int count = 0;
-                while (csv.Read())
-                {
-                    if (count++ % 500 == 0)
+                    try
                     {
-                        cancellationToken.ThrowIfCancellationRequested();
+                        const string InsertSql = "INSERT INTO ImportedFile (IdentityName, DocumentId, Version, HubUrl) VALUES (@IdentityName, @DocumentId, @Version, @HubUrl);";
+                        connection.Execute(InsertSql, item, transaction: tran);
                     }
-
-                    // 1 レコードのインポート
-                    if (ImportedFile.TryCreate(csv.GetRecord<ImportFileResult>(), out var item))
+                    catch (SQLiteException ex) when (ex.ResultCode == SQLiteErrorCode.Constraint)
                     {
-                        try
-                        {
-                            const string InsertSql = "INSERT INTO ImportedFile (IdentityName, DocumentId, Version, HubUrl) VALUES (@IdentityName, @DocumentId, @Version, @HubUrl);";
-                            connection.Execute(InsertSql, item, transaction: tran);
-                        }
-                        catch (SQLiteException ex) when (ex.ResultCode == SQLiteErrorCode.Constraint)
-                        {
-                            // UNIQUE 制約の重複違反はスキップする。
-                        }
-                        catch
-                        {
-                            // 既に記録している場合を除く制約エラーが発生するなどした場合
-                            throw;
-                        }
+                        // UNIQUE 制約の重複違反はスキップする。
+                    }
+                    catch
+                    {
+                        // 既に記録している場合を除く制約エラーが発生するなどした場合
+                        throw;
                     }
                 }
 

@@ -163,7 +163,7 @@ namespace EDocConvert.RewriteLinkUrls
 			catch (Exception ex)
 			{
 				IsBusy = false;
-				ShowErrorMessageBox(ex: ex);
+				ShowErrorMessageBox(null, ex);
 			}
 
 		}
