@@ -523,6 +523,58 @@ namespace EDocConvert
             }
         }
 
+        public async Task<string> CreateFolderAsync(string parentNodeId, string name, CancellationToken cancellationToken = default(CancellationToken), bool ignore_cancel_persistent = false)
+        {
+            if (string.IsNullOrEmpty(parentNodeId))
+                throw new ArgumentException("parentNodeId を NULL または空にすることはできません。", "parentNodeId");
+            if (string.IsNullOrEmpty(name))
+                throw new ArgumentException("name を NULL または空にすることはできません。", "name");
+
+            try
+            {
+                var value = new
+                {
+                    name = name,
+                };
+                var response = await HubClient.SendAsync(HttpMethod.Post, $"/d/api/v1/folders/{parentNodeId}/children", new JsonContent(value), cancellationToken, ignore_cancel_persistent).ConfigureAwait(false);
+                if (!response.IsSuccessStatusCode)
+                    throw await response.CreateExceptionAsync().ConfigureAwait(false);
+
+                var json = await response.Content.ReadAsJsonAsync().ConfigureAwait(false);
+                return json.Value<string>("node_id");
+            }
+            catch (Exception ex)
+            {
+                var text = ex.Message;
+                throw;
+            }
+        }
+
+        public async Task UpdateAclAsync(string nodeId, bool inherit, IEnumerable<object> acl, CancellationToken cancellationToken = default(CancellationToken), bool ignore_cancel_persistent = false)
+        {
+            if (string.IsNullOrEmpty(nodeId))
+                throw new ArgumentException("nodeId を NULL または空にすることはできません。", "nodeId");
+            if (acl == null)
+                throw new ArgumentNullException("acl");
+
+            try
+            {
+                var value = new
+                {
+                    inherit = inherit,
+                    acl = acl,
+                };
+                var response = await HubClient.SendAsync(HttpMethod.Put, $"/d/api/v1/nodes/{nodeId}/acl", new JsonContent(value), cancellationToken, ignore_cancel_persistent).ConfigureAwait(false);
+                if (!response.IsSuccessStatusCode)
+                    throw await response.CreateExceptionAsync().ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                var text = ex.Message;
+                throw;
+            }
+        }
+
         public async Task InviteUserAsync(string userId, CancellationToken cancellationToken = default(CancellationToken), bool ignore_cancel_persistent = false)
         {
             if (userId == null)

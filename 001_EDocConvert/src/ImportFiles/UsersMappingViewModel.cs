@@ -167,7 +167,7 @@ ORDER BY FolderId;";
                 var acls = await connection.QueryAsync<EDocXAcl>(query);
 
                 // フォルダー、アクセス権構造の構築
-                BuildFolderTrTree(xFolders, acls);
+                EDocXFolderTree.BuildFolderTrTree(xFolders, acls);
 
                 // アクセス権ツリーの状態を復元
                 var checkMap = context.XFolders.Flatten(f => f.Children).ToDictionary(f => f.Model.Id, f => f.IsChecked);
@@ -266,66 +266,15 @@ WHERE FolderId IN (SELECT Id FROM #FolderId WHERE IsChecked = 1 OR IsChecked IS 
         {
             if (item == null) throw new ArgumentNullException(nameof(item));
 
-            var xUserId = item.XUserId ?? string.Empty;
-            var match = Regex.Match(xUserId, @"^(.*)[\\/]([^\\/]+)", RegexOptions.Compiled);
-            if (match.Success)
-            {
-                xUserId = match.Groups[2].Value;
-            }
-
             foreach (var user in this.HubUsers)
             {
-                string inputName;
-                string targetName;
-                switch (mappingType)
-                {
-                case UserMappingType.login_name:
-                    inputName = xUserId;
-                    targetName = user.login_name;
-                    break;
-                case UserMappingType.preferred_username:
-                    inputName = item.XUserName;
-                    targetName = user.preferred_username;
-                    break;
-                case UserMappingType.family_given_name:
-                    inputName = item.XUserName;
-                    targetName = user.family_name + user.given_name;
-                    break;
-                default:
-                    throw new NotSupportedException();
-                }
+                item.GetMatchNames(user, mappingType, out var inputName, out var targetName);
                 if (NameMatcher.IsMatch(inputName, targetName))
                 {
                     return user;
                 }
             }
             return null;
-        }
-
-        /// <summary>
-        /// フォルダーとアクセス権の関係を構築します。
-        /// </summary>
-        /// <param name="source">フォルダー コレクション。</param>
-        /// <param name="acls">アクセス権 コレクション。</param>
-        private static void BuildFolderTrTree(IEnumerable<EDocXFolderTr> source, IEnumerable<EDocXAcl> acls)
-        {
-            if (source == null) throw new ArgumentNullException(nameof(source));
-            if (acls == null) throw new ArgumentNullException(nameof(acls));
-
-            var dictionary = source.ToDictionary(f => f.Id, f => f);
-            foreach (var folder in source)
-            {
-                if (!folder.IsRoot && dictionary.TryGetValue(folder.ParentId, out var parentFolderTr))
-                {
-                    folder.Parent = parentFolderTr;
-                }
-                folder.Acls = acls.Where(acl => acl.FolderId == folder.Id).OrderBy(acl => acl.UserOrGroupType).ThenBy(acl => acl.UserOrGroupId).ToArray();
-            }
-            foreach (var folder in source)
-            {
-                // 親と子それぞれのアクセス権における ID 以外が同じものを InheritAcl にしています。
-                folder.InheritAcl = (folder.Parent != null) && folder.Parent.Acls.SequenceEqual(folder.Acls, EDocXAclComparer.WidthoutId);
-            }
         }
     }
 }
