@@ -324,7 +324,7 @@ namespace EDocConvert.ImportFiles
 							file = await client.ImportFileAsync(nodeId, fileName, content.Version, document.CreationTime, users.ValueOrDefault(document.CreationUserId), content.CreationTime, users.ValueOrDefault(content.CreationUserId), content.PaperStandard, content.Hash, stream, null, token);
 						}
 						nodeId = file.node_id;
-						writer.Write(new ImportFileResult { IdentityName = identityName, DocumentId = document.Id.ToString(), Version = content.Version.ToString(), HubUrl = Url.Combine(client.HubClient.Endpoint, $"/d/{file.node_id}") });
+						writer.Write(new ImportFileResult { IdentityName = identityName, DocumentId = document.Id, Version = content.Version, HubUrl = Url.Combine(client.HubClient.Endpoint, $"/d/{file.node_id}") });
 						ProgressValue++;
 
 						if (content.TimeStampId.HasValue && !string.IsNullOrEmpty(content.SigInfoUrl))
