@@ -534,9 +534,10 @@ namespace EDocConvert
             {
                 var value = new
                 {
+                    node_type = NodeType.folder.ToString(),
                     name = name,
                 };
-                var response = await HubClient.SendAsync(HttpMethod.Post, $"/d/api/v1/folders/{parentNodeId}/children", new JsonContent(value), cancellationToken, ignore_cancel_persistent).ConfigureAwait(false);
+                var response = await HubClient.SendAsync(HttpMethod.Post, $"/d/api/v1/nodes/{parentNodeId}/children", new JsonContent(value), cancellationToken, ignore_cancel_persistent).ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
                     throw await response.CreateExceptionAsync().ConfigureAwait(false);
 

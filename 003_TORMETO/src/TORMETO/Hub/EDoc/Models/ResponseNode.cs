@@ -23,6 +23,8 @@ namespace TORMETO.Hub.EDoc.Models
     /// </summary>
     public class ResponseFile : ResponseNode
     {
+        /// <summary>ファイルの実体（ブロブ）のグローバルIDを取得または設定します。</summary>
+        public string global_blob_id { get; set; }
     }
 
     /// <summary>
