@@ -45,7 +45,7 @@ namespace EDocConvert.Tests {
 
 			Assert.Equal( new int?[] { null, 2, 3, 2 }, folders.Select( f => f.Parent?.Id ) );
 			Assert.Equal( new[] { false, true, false, false }, folders.Select( f => f.InheritAcl ) );
-			Assert.Equal( new[] { UserOrGroupType.Group, UserOrGroupType.User }, folders[ 2 ].Acls.Select( a => a.UserOrGroupType ) );
+			Assert.Equal( new[] { 20, 10 }, folders[ 2 ].Acls.Select( a => a.UserOrGroupId ) );
 			Assert.Equal( new[] { "A", "B" }, EDocXFolderTree.GetHubPath( folders[ 2 ] ) );
 			Assert.Equal( new[] { "ごみ箱", "C" }, EDocXFolderTree.GetHubPath( folders[ 3 ] ) );
 		}
