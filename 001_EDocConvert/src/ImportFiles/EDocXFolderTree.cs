@@ -51,7 +51,7 @@ namespace EDocConvert.ImportFiles
 				return values.Skip(1).ToArray();
 			}
 			values[0] = "ごみ箱";
-			if (values.Length > 1) values[values.Length - 1] = folder.OriginalName;
+			if (values.Length > 1) values[values.Length - 1] = folder.OriginalName ?? values[values.Length - 1];
 			return values;
 		}
 	}

@@ -242,7 +242,7 @@ namespace EDocConvert.ImportFiles
 							}
 							folderNodeIds[folder.Id] = nodeId;
 						}
-						catch (Exception ex) when (!(ex is OperationCanceledException))
+						catch (Exception ex) when (!token.IsCancellationRequested)
 						{
 							errorCount++;
 							logger.Error($"フォルダ {folder.FullPath} をインポートできませんでした。", ex);
@@ -268,8 +268,9 @@ namespace EDocConvert.ImportFiles
 								nodeId = await ensureFolderAsync(new[] { "ごみ箱" }.Concat(EDocXFolderTree.GetHubPath(folderById[document.FolderId])).ToArray());
 							}
 							await ImportDocumentAsync(client, writer, identityName, document, contents, nodeId, users, token);
+							logger.Info($"ドキュメント {document.DisplayFullpath} (ID: {document.Id}) の {contents.Length} 版をインポートしました。");
 						}
-						catch (Exception ex) when (!(ex is OperationCanceledException))
+						catch (Exception ex) when (!token.IsCancellationRequested)
 						{
 							errorCount++;
 							logger.Error($"ドキュメント {document.DisplayFullpath} (ID: {document.Id}) をインポートできませんでした。", ex);
@@ -281,7 +282,7 @@ namespace EDocConvert.ImportFiles
 					logger.Info(ProgressMessage);
 					ShowInfomationMessageBox($"{ProgressMessage}\n\n結果ファイル: {writer.FileName}" + (errorCount == 0 ? string.Empty : $"\nログ ファイル: {logger.FileName}"));
 				}
-				catch (OperationCanceledException)
+				catch (OperationCanceledException) when (token.IsCancellationRequested)
 				{
 					ProgressMessage = "インポートを中止しました。";
 					logger.Info(ProgressMessage);
@@ -307,7 +308,7 @@ namespace EDocConvert.ImportFiles
 		private async Task ImportDocumentAsync(EDocConvertClient client, ImportFileResultWriter writer, string identityName, EDocXDocument document, EDocXContentLink[] contents, string folderNodeId, Dictionary<int, string> users, CancellationToken token)
 		{
 			var nodeId = folderNodeId;
-			var fileName = document.Trashed ? document.OriginalName : document.Name;
+			var fileName = document.Trashed ? document.OriginalName ?? document.Name : document.Name;
 			var blobs = new List<BlobData>();
 			using (var zip = new MemoryStream())
 			{

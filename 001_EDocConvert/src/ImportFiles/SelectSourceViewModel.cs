@@ -29,7 +29,6 @@ namespace EDocConvert.ImportFiles
 		{
 			RefreshDataAreasCommand = new RelayCommand(ExecuteRefreshDataAreas, () => !IsBusy);
 			NextCommand = new RelayCommand(ExecuteNext, () => !IsBusy);
-			BackCommand = new RelayCommand(() => { }, () => false);
 			CancelCommand = new RelayCommand(ExecuteCancel, () => !IsBusy);
 
 			var context = ImportFilesContext.Instance;
@@ -198,11 +197,6 @@ ORDER BY name;");
 			Logger.GetImportFilesLogger().Info($"インポート元: {context.ServerName} {context.SelectedDataArea.Name}、インポート先: {context.HubUrl}");
 			Page.NavigationService.Navigate(new SelectXFoldersPage());
 		}
-
-		/// <summary>
-		/// 戻るコマンドを取得します (最初のページのため実行できません)。
-		/// </summary>
-		public RelayCommand BackCommand { get; }
 
 		/// <summary>
 		/// キャンセル コマンドを取得します。
