@@ -14,9 +14,9 @@ namespace EDocConvert.RewriteLinkUrls
         {
             this.InitializeComponent();
 
-            var viewModel = new SelectDataAreasViewModel(this);
-            this.DataContext = viewModel;
-            this.Unloaded += (sender, e) => viewModel.Dispose();
+            // 戻るで再表示したときもデータ領域のチェック変更を受け取れるよう、表示のたびに ViewModel を作る。
+            this.Loaded += (sender, e) => this.DataContext = new SelectDataAreasViewModel(this);
+            this.Unloaded += (sender, e) => ((SelectDataAreasViewModel)this.DataContext).Dispose();
         }
     }
 }
