@@ -14,7 +14,7 @@ namespace EDocConvert.Tests {
 					+ "yamada,山田 太郎,yamada@example.com,営業部/東京;全社\n"
 					+ "suzuki,鈴木 花子\n"
 					+ ",佐藤 一郎,sato@example.com,\n"
-					+ "tanaka,田中 次郎,tanaka@example.com\n" );
+					+ "tanaka,田中 次郎,tanaka@example.com,\n" );
 				var errors = new List<string>();
 				var users = ImportUsersCsvReader.Read( file, errors );
 				Assert.Equal( new[] { "yamada", "tanaka" }, users.ConvertAll( u => u.LoginName ) );

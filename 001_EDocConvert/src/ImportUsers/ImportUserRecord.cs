@@ -31,7 +31,7 @@ namespace EDocConvert.ImportUsers
 		/// <summary>
 		/// 所属グループのパス (「親/子」の形式、複数は「;」で区切ります) を取得または設定します。
 		/// </summary>
-		[Index(3), Name("グループ"), Optional]
+		[Index(3), Name("グループ")]
 		public string Groups { get; set; }
 
 		/// <summary>
