@@ -21,6 +21,9 @@ namespace EDocConvert.ImportUsers
 		public RegisterViewModel(Page page) : base(page)
 		{
 			CancelCommand = new RelayCommand(ExecuteCancel);
+
+			// ウィンドウが閉じられたら登録を中止する
+			page.Unloaded += (s, e) => m_CancelTokenSource.Cancel();
 		}
 
 		/// <summary>
@@ -69,7 +72,7 @@ namespace EDocConvert.ImportUsers
 		public async void Start()
 		{
 			var message = await RegisterAsync(m_CancelTokenSource.Token);
-			Page.NavigationService.Navigate(new FinishPage(message + $"\n\nログ ファイル: {Logger.GetImportUsersLogger().FileName}"));
+			Page?.NavigationService?.Navigate(new FinishPage(message + $"\n\nログ ファイル: {Logger.GetImportUsersLogger().FileName}"));
 		}
 
 		/// <summary>
@@ -91,7 +94,7 @@ namespace EDocConvert.ImportUsers
 				Maximum = context.Users.Count;
 				ProgressMessage = "TORMETO Hub のユーザーの一覧を取得しています。";
 				client.HubClient.ResetAuthorizeCanceled();
-				var hubUsers = (await client.GetUsersAsync(cancellationToken, false)).ToDictionary(u => u.login_name, StringComparer.OrdinalIgnoreCase);
+				var hubUsers = (await client.GetUsersAsync(cancellationToken, true)).ToDictionary(u => u.login_name, StringComparer.OrdinalIgnoreCase);
 
 				foreach (var user in context.Users)
 				{
