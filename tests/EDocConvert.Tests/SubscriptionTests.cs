@@ -100,7 +100,7 @@ namespace EDocConvert.Tests {
 			}
 			return ServicesTests.Soap( ( operation, body ) => operation switch {
 				"login3" => $"<certCookie>cookie</certCookie><applicationServiceUrl>{Postgres}</applicationServiceUrl><serviceUserID>U1</serviceUserID>"
-					+ $"<certDate>{(int)(IntDate)DateTime.Today}</certDate><certTokenID>token</certTokenID><certInnerAddress>10.0.0.1</certInnerAddress>"
+					+ $"<certDate>{(int)(IntDate)DateTime.Today}</certDate><certTokenID>token</certTokenID><certInnerAddress>127.0.0.1</certInnerAddress>"
 					+ "<contractTypeName>標準</contractTypeName><maxDBSize>5</maxDBSize><status>1</status><validateSession>true</validateSession>",
 				"getServiceUser" => "<serviceUser><serviceuserid>U1</serviceuserid></serviceUser><validateSession>true</validateSession>",
 				"getServiceApp2" => $"<serviceApp2><appid>{ServicesTests.Arg( body, "appID" )}</appid><appInfo2><systemareaprefix>{m_AppId}</systemareaprefix></appInfo2>"

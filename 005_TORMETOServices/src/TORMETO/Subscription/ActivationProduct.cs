@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Newtonsoft.Json;
 
 namespace TORMETO.Subscription
 {
@@ -20,7 +21,9 @@ namespace TORMETO.Subscription
         /// <summary>ライセンス管理製品かどうかを取得または設定します。</summary>
         public bool IsLicenseManagerTarget { get; set; }
 
-        /// <summary>フェイクライセンスモード（ライセンス管理サーバに接続せず <see cref="Licenses"/> を使う）かどうかを取得または設定します。</summary>
+        /// <summary>フェイクライセンスモード（ライセンス管理サーバに接続せず <see cref="Licenses"/> を使う）かどうかを取得または設定します。
+        /// ライセンス設定ファイルには読み書きしません（ファイルの編集でライセンスの確認を迂回させないため）。</summary>
+        [JsonIgnore]
         public bool UseFakeLicense { get; set; }
 
         /// <summary>ライセンス管理サーバから取得したライセンス情報一覧を取得または設定します。</summary>
