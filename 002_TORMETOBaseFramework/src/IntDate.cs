@@ -9,7 +9,7 @@ namespace TORMETO.BaseFramework
     /// yyyyMMdd 形式の整数で表す日付です。0 は日付なし（<see cref="Empty"/>）です。
     /// </summary>
     [Serializable]
-    public struct IntDate : IEquatable<IntDate>, IComparable<IntDate>
+    public struct IntDate : IEquatable<IntDate>
     {
         /// <summary>
         /// 日付なし
@@ -85,9 +85,6 @@ namespace TORMETO.BaseFramework
 
         /// <inheritdoc/>
         public override int GetHashCode() => m_Value;
-
-        /// <inheritdoc/>
-        public int CompareTo(IntDate other) => m_Value.CompareTo(other.m_Value);
 
         /// <summary>
         /// yyyy/MM/dd 形式の文字列を返します（日付なしは空文字）。

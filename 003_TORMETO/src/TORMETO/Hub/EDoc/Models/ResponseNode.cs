@@ -8,9 +8,6 @@ namespace TORMETO.Hub.EDoc.Models
         /// <summary>ノードIDを取得または設定します。</summary>
         public string node_id { get; set; }
 
-        /// <summary>親ノードIDを取得または設定します。</summary>
-        public string parent_id { get; set; }
-
         /// <summary>ノードの種類を取得または設定します。</summary>
         public NodeType node_type { get; set; }
 
