@@ -139,7 +139,7 @@ namespace EDocConvert.ImportFiles
 			{
 				var cfg = ApplicationConfigReader.Read(c_EDocXAppId, c_EDocXEdition);
 				ServerName = cfg.Get("ServerAccess", "DatabaseInstance");
-				CertifyType = cfg.Get("ServerAccess", "DatabaseCertification") == nameof(DatabaseCertifyType.Sql) ? DatabaseCertifyType.Sql : DatabaseCertifyType.IntegratedWindows;
+				CertifyType = Enum.TryParse(cfg.Get("ServerAccess", "DatabaseCertification"), true, out DatabaseCertifyType type) && type == DatabaseCertifyType.Sql ? DatabaseCertifyType.Sql : DatabaseCertifyType.IntegratedWindows;
 				LoginId = cfg.Get("ServerAccess", "DatabaseLogin");
 				var password = cfg.Get("ServerAccess", "DatabasePassword");
 				Password = string.IsNullOrEmpty(password) ? string.Empty : password.CryptManager_DecryptTripleDES();
