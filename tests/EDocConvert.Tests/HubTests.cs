@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json.Linq;
@@ -19,6 +20,7 @@ namespace EDocConvert.Tests {
 	/// <summary>
 	/// 127.0.0.1 に立てた OpenID / Hub の応答役に対する TORMETO.Hub.Core のテストです。
 	/// </summary>
+	[Collection( "ProcessState" )] // 環境変数 XDG_CONFIG_HOME を変え、実行フォルダーの設定ファイルを読む
 	public sealed class HubTests : IDisposable {
 
 		const string c_ClientId = "test-client";
@@ -27,6 +29,8 @@ namespace EDocConvert.Tests {
 		readonly string m_Base;
 		string m_Issuer;
 		int m_Failures;
+		/// <summary>HTTP の待ちの上限（Hub の HttpClient は無期限に待つため）。</summary>
+		readonly CancellationToken m_Timeout = new CancellationTokenSource( TimeSpan.FromSeconds( 60 ) ).Token;
 
 		public HubTests() {
 			var tcp = new TcpListener( IPAddress.Loopback, 0 );
@@ -44,12 +48,16 @@ namespace EDocConvert.Tests {
 		async Task Serve() {
 			while ( true ) {
 				var context = await m_Listener.GetContextAsync();
-				var (status, body) = Answer( context.Request.Url.AbsolutePath, new StreamReader( context.Request.InputStream ).ReadToEnd() );
-				var bytes = Encoding.UTF8.GetBytes( body );
-				context.Response.StatusCode = status;
-				context.Response.ContentType = "application/json";
-				context.Response.OutputStream.Write( bytes, 0, bytes.Length );
-				context.Response.Close();
+				try {
+					var (status, body) = Answer( context.Request.Url.AbsolutePath, new StreamReader( context.Request.InputStream ).ReadToEnd() );
+					var bytes = Encoding.UTF8.GetBytes( body );
+					context.Response.StatusCode = status;
+					context.Response.ContentType = "application/json";
+					context.Response.OutputStream.Write( bytes, 0, bytes.Length );
+					context.Response.Close();
+				} catch ( Exception ) {
+					context.Response.Abort(); // 答えられない要求も待たせたままにしない
+				}
 			}
 		}
 
@@ -77,7 +85,7 @@ namespace EDocConvert.Tests {
 		}
 
 		Task<TokenInfo> RefreshAsync( string nonce ) => OpenIdUtility.RefreshTokenAsync( m_Base + "/auth/v1", m_Base + "/auth", m_Base + "/g/api/v1",
-			new TokenInfo { client_id = c_ClientId, endpoint = m_Base, refresh_token = "r1", nonce = nonce }, "P10V01", "test", default );
+			new TokenInfo { client_id = c_ClientId, endpoint = m_Base, refresh_token = "r1", nonce = nonce }, "P10V01", "test", m_Timeout );
 
 		[Fact]
 		public async Task RefreshToken_ValidatesIdTokenAndReadsLoginName() {
@@ -96,13 +104,13 @@ namespace EDocConvert.Tests {
 
 		[Fact]
 		public async Task IntrospectToken_AsksTheAuthority() {
-			Assert.True( await OpenIdUtility.IntrospectTokenAsync( m_Base + "/auth/v1", new TokenInfo { client_id = c_ClientId, access_token = "good" }, TokenType.access_token, default ) );
-			Assert.False( await OpenIdUtility.IntrospectTokenAsync( m_Base + "/auth/v1", new TokenInfo { client_id = c_ClientId, access_token = "bad" }, TokenType.access_token, default ) );
+			Assert.True( await OpenIdUtility.IntrospectTokenAsync( m_Base + "/auth/v1", new TokenInfo { client_id = c_ClientId, access_token = "good" }, TokenType.access_token, m_Timeout ) );
+			Assert.False( await OpenIdUtility.IntrospectTokenAsync( m_Base + "/auth/v1", new TokenInfo { client_id = c_ClientId, access_token = "bad" }, TokenType.access_token, m_Timeout ) );
 		}
 
 		[Fact]
 		public async Task HttpClientService_RetriesServerErrorThenThrows() {
-			var ex = await Assert.ThrowsAsync<TormetoHubException>( () => HttpClientService.SendAsync( new HttpRequestMessage( HttpMethod.Get, m_Base + "/fail" ) ) );
+			var ex = await Assert.ThrowsAsync<TormetoHubException>( () => HttpClientService.SendAsync( new HttpRequestMessage( HttpMethod.Get, m_Base + "/fail" ), m_Timeout ) );
 			Assert.Equal( HttpStatusCode.InternalServerError, ex.StatusCode );
 			Assert.Equal( 6, m_Failures );
 		}

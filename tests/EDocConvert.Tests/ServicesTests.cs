@@ -11,6 +11,7 @@ using TORMETO.Services;
 using Xunit;
 
 namespace EDocConvert.Tests {
+	[Collection( "ProcessState" )] // プロセスで共有する状態（静的な状態、環境変数、実行フォルダーのファイル、レジストリ）を使うテストは並行させない
 	public class ServicesTests {
 
 		/// <summary>認証サービス、パスワード サーブレット、メンテナンス情報の代わりに 127.0.0.1 で答える素朴なサーバー。</summary>
@@ -196,7 +197,10 @@ namespace EDocConvert.Tests {
 
 		[Fact]
 		public void PasswordClient_UnreachableServletIsAnErrorResult() {
-			var result = new PasswordClient( "http://127.0.0.1:9/TormetoCertService/" ).GetPasswordType( "11user", "TORMETO" );
+			var probe = new TcpListener( IPAddress.Loopback, 0 ); // 誰も待ち受けていないポート
+			probe.Start();
+			probe.Stop();
+			var result = new PasswordClient( $"http://127.0.0.1:{( (IPEndPoint)probe.LocalEndpoint ).Port}/TormetoCertService/" ).GetPasswordType( "11user", "TORMETO" );
 			Assert.Equal( BusinessStatus.Error, result.Status );
 			Assert.StartsWith( "サービス認証パスワードサービスに対して通信エラーが発生しました。", result.ErrorMessage );
 		}

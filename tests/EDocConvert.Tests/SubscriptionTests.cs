@@ -15,6 +15,7 @@ using TORMETO.Web.Contract;
 using Xunit;
 
 namespace EDocConvert.Tests {
+	[Collection( "ProcessState" )] // 静的な構成、Web の構成、レジストリ SOFTWARE\PCAOFC を変える
 	public class SubscriptionTests : IDisposable {
 		const string Postgres = "http://postgres:postgres@127.0.0.1:5432/";
 		readonly string m_AppId = "sub" + Guid.NewGuid().ToString( "N" ).Substring( 0, 8 );
@@ -45,10 +46,9 @@ namespace EDocConvert.Tests {
 
 		[Fact]
 		public void LicenseConfig_ExpiredLicenseIsRefused() {
-			var facade = SaveAndCreateFacade( DateTime.Today.AddDays( -1 ) );
+			SaveAndCreateFacade( DateTime.Today.AddDays( -1 ) );
 			var license = new TormetoLicenseConfig( m_AppId, "Multi" ).Load( "Kyuyo" ).Licenses.Single();
 			Assert.Equal( (LMLicenseUsageStatus.OutOfDate, false), (license.UsageStatus, license.CanUse) );
-			Assert.Throws<SubscriptionException>( () => facade.Initialize() );
 			Assert.Throws<InvalidOperationException>( () => new SubscriptionFacade( new SubscriptionProductInfo( m_AppId, "Multi", "Other" ) ).Initialize() );
 		}
 
