@@ -20,7 +20,6 @@ namespace EDocConvert.Tests {
 	/// <summary>
 	/// 127.0.0.1 に立てた OpenID / Hub の応答役に対する TORMETO.Hub.Core のテストです。
 	/// </summary>
-	[Collection( "ProcessState" )] // 環境変数 XDG_CONFIG_HOME を変え、実行フォルダーの設定ファイルを読む
 	public sealed class HubTests : IDisposable {
 
 		const string c_ClientId = "test-client";

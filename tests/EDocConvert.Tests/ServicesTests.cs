@@ -11,7 +11,6 @@ using TORMETO.Services;
 using Xunit;
 
 namespace EDocConvert.Tests {
-	[Collection( "ProcessState" )] // プロセスで共有する状態（静的な状態、環境変数、実行フォルダーのファイル、レジストリ）を使うテストは並行させない
 	public class ServicesTests {
 
 		/// <summary>認証サービス、パスワード サーブレット、メンテナンス情報の代わりに 127.0.0.1 で答える素朴なサーバー。</summary>

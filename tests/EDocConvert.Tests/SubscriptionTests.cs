@@ -15,7 +15,6 @@ using TORMETO.Web.Contract;
 using Xunit;
 
 namespace EDocConvert.Tests {
-	[Collection( "ProcessState" )] // 静的な構成、Web の構成、レジストリ SOFTWARE\PCAOFC を変える
 	public class SubscriptionTests : IDisposable {
 		const string Postgres = "http://postgres:postgres@127.0.0.1:5432/";
 		readonly string m_AppId = "sub" + Guid.NewGuid().ToString( "N" ).Substring( 0, 8 );
