@@ -196,7 +196,10 @@ namespace EDocConvert.Tests {
 
 		[Fact]
 		public void PasswordClient_UnreachableServletIsAnErrorResult() {
-			var result = new PasswordClient( "http://127.0.0.1:9/TormetoCertService/" ).GetPasswordType( "11user", "TORMETO" );
+			var probe = new TcpListener( IPAddress.Loopback, 0 ); // 誰も待ち受けていないポート
+			probe.Start();
+			probe.Stop();
+			var result = new PasswordClient( $"http://127.0.0.1:{( (IPEndPoint)probe.LocalEndpoint ).Port}/TormetoCertService/" ).GetPasswordType( "11user", "TORMETO" );
 			Assert.Equal( BusinessStatus.Error, result.Status );
 			Assert.StartsWith( "サービス認証パスワードサービスに対して通信エラーが発生しました。", result.ErrorMessage );
 		}

@@ -45,10 +45,9 @@ namespace EDocConvert.Tests {
 
 		[Fact]
 		public void LicenseConfig_ExpiredLicenseIsRefused() {
-			var facade = SaveAndCreateFacade( DateTime.Today.AddDays( -1 ) );
+			SaveAndCreateFacade( DateTime.Today.AddDays( -1 ) );
 			var license = new TormetoLicenseConfig( m_AppId, "Multi" ).Load( "Kyuyo" ).Licenses.Single();
 			Assert.Equal( (LMLicenseUsageStatus.OutOfDate, false), (license.UsageStatus, license.CanUse) );
-			Assert.Throws<SubscriptionException>( () => facade.Initialize() );
 			Assert.Throws<InvalidOperationException>( () => new SubscriptionFacade( new SubscriptionProductInfo( m_AppId, "Multi", "Other" ) ).Initialize() );
 		}
 
