@@ -77,6 +77,8 @@ namespace EDocConvert.Tests {
 					return (200, new JObject { ["active"] = form.Contains( "token=good" ) }.ToString());
 				case "/g/api/v1/users/me":
 					return (200, "{\"login_name\":\"yamada\"}");
+				case "/forbidden":
+					return (403, "{}");
 				default:
 					m_Failures++;
 					return (500, "{}");
@@ -112,6 +114,12 @@ namespace EDocConvert.Tests {
 			var ex = await Assert.ThrowsAsync<TormetoHubException>( () => HttpClientService.SendAsync( new HttpRequestMessage( HttpMethod.Get, m_Base + "/fail" ), m_Timeout ) );
 			Assert.Equal( HttpStatusCode.InternalServerError, ex.StatusCode );
 			Assert.Equal( 6, m_Failures );
+		}
+
+		[Fact]
+		public async Task HttpClientService_HandsForbiddenBackToTheCaller() {
+			var response = await HttpClientService.SendAsync( new HttpRequestMessage( HttpMethod.Get, m_Base + "/forbidden" ), m_Timeout );
+			Assert.IsType<TormetoHubAccessDeniedException>( await response.CreateExceptionAsync() );
 		}
 
 		[Fact]

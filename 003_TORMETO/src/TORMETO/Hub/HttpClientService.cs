@@ -146,6 +146,7 @@ namespace TORMETO.Hub
                         {
                             // 状況を認識する StatusCode はそのまま返す。
                             case HttpStatusCode.Unauthorized:
+                            case HttpStatusCode.Forbidden:
                             case HttpStatusCode.BadRequest:
                             case HttpStatusCode.Gone:
                             case HttpStatusCode.NotFound:
