@@ -30,10 +30,18 @@ namespace TORMETO.BaseFramework
 
         /// <summary>
         /// TripleDES で暗号化された文字列を復号化します。
+        /// 暗号文ではない文字列（設定ファイルに要素が無いときの「(不明)」など）は、復号せずにそのまま返します。
         /// </summary>
         public static string DecodeByTripleDES(string value)
         {
-            return CryptManager.DecryptTripleDES(value);
+            try
+            {
+                return CryptManager.DecryptTripleDES(value);
+            }
+            catch (FormatException)
+            {
+                return value;
+            }
         }
 
         /// <summary>

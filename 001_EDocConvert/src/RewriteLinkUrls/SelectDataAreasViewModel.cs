@@ -47,7 +47,7 @@ namespace EDocConvert.RewriteLinkUrls
             var context = RewriteLinkUrlsContext.Instance;
             this.DataAreas = context.DataAreas;
             // 前回インポート時
-            this.SourceFileName = context.SourceFileName;
+            this.SourceFileName = context.SourceFileName ?? UserSettings.Load().RewriteUrlSourceFileName;
 
             Messenger.Default.Register<DataAreaViewModel>(this, this.OnChangeChecked);
             _ = this.RefreshAsync();
