@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using TORMETO.BaseFramework;
-using TORMETO.SaasClient2;
 using TORMETO.Services;
 using Xunit;
 
@@ -136,12 +135,10 @@ namespace EDocConvert.Tests {
 					_ => "1",
 				} )( request, response );
 			} );
-			// プログラムの環境設定と、アクセス試験が接続する PostgreSQL のデータベース（pg_catalog）を用意する
+			// プログラムの環境設定を用意する（アクセス試験は PostgreSQL の pg_catalog につなぐ）
 			var config = System.IO.Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "TORMETO.Application.config" );
 			System.IO.File.WriteAllText( config, "<configuration><Section name='ProgramEnvironment'><Entry key='AppId'>TEST</Entry><Entry key='AppAlias'>SaaS</Entry></Section></configuration>" );
 			const string pg = "http://postgres:postgres@127.0.0.1:5432/";
-			Sql( "postgres", "DROP DATABASE IF EXISTS pg_catalog WITH (FORCE)" );
-			Sql( "postgres", "CREATE DATABASE pg_catalog" );
 			try {
 				ServiceHelper.AppId = "TEST";
 				ServiceHelper.UIInteractive = false;
@@ -151,15 +148,6 @@ namespace EDocConvert.Tests {
 				ServiceHelper.Uninitialize();
 			} finally {
 				System.IO.File.Delete( config );
-				Sql( "postgres", "DROP DATABASE pg_catalog WITH (FORCE)" );
-			}
-
-			void Sql( string database, string sql ) {
-				using var connection = new Saas2Connection( new Saas2ConnectionStringBuilder { Url = pg, Database = database }.ToString() );
-				connection.Open();
-				using var command = connection.CreateCommand();
-				command.CommandText = sql;
-				command.ExecuteNonQuery();
 			}
 		}
 

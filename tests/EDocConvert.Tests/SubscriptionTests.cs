@@ -92,7 +92,7 @@ namespace EDocConvert.Tests {
 		}
 
 		/// <summary>ServicesTests の代替認証サーバー: SOAP の各操作と、GET のメンテナンス情報に答える。</summary>
-		ServicesTests.StandIn CertServer( int endDate, string maintenance ) => new ServicesTests.StandIn( ( request, response ) => {
+		ServicesTests.StandIn CertServer( int endDate, string maintenance, int webApiValid = 1 ) => new ServicesTests.StandIn( ( request, response ) => {
 			if( request.HttpMethod == "GET" ) {
 				response.ContentType = "application/json";
 				return maintenance;
@@ -105,7 +105,7 @@ namespace EDocConvert.Tests {
 				"getServiceApp2" => $"<serviceApp2><appid>{ServicesTests.Arg( body, "appID" )}</appid><appInfo2><systemareaprefix>{m_AppId}</systemareaprefix></appInfo2>"
 					+ "<serviceUser2><serviceuserseq>7</serviceuserseq><registdate>0</registdate><servicevalid>1</servicevalid><appserver2/></serviceUser2>"
 					+ $"<servicestartdate>20200101</servicestartdate><serviceenddate>{endDate}</serviceenddate><licensekey>0005-ABCD-EFGH-IJKL</licensekey>"
-					+ "<serviceappvalid>1</serviceappvalid></serviceApp2><validateSession>true</validateSession>",
+					+ $"<serviceappvalid>{( ServicesTests.Arg( body, "appID" ) == "WebAPI" ? webApiValid : 1 )}</serviceappvalid></serviceApp2><validateSession>true</validateSession>",
 				_ => ( m_LoggedOut = ServicesTests.Arg( body, "certTokenID" ) ) == null ? "0" : "1",
 			} )( request, response );
 		} );
@@ -170,14 +170,14 @@ namespace EDocConvert.Tests {
 		}
 
 		[Fact]
-		public void ServiceInstance_FinishLogsOut() {
-			using var server = CertServer( 0, "[]" );
+		public void ServiceInstance_RefusedCertifyIsNotCertifiedAndFinishLogsOut() {
+			using var server = CertServer( 0, "[]", webApiValid: 0 );
 			var instance = CreateInstance( server );
-			instance.Session.ServiceDCType = "11";
-			instance.Session.ServiceCertToken = "token";
+			instance.Session.ServiceClientType = "WebApi";
+			Assert.Equal( "117", Assert.Throws<TormetoServiceException>( () => instance.Certify() ).ErrorCode );
+			Assert.False( instance.IsCertified );
 			instance.Finish();
 			Assert.Equal( "token", m_LoggedOut );
-			Assert.False( instance.IsCertified );
 		}
 	}
 }

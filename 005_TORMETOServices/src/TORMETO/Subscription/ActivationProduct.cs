@@ -21,10 +21,10 @@ namespace TORMETO.Subscription
         /// <summary>ライセンス管理製品かどうかを取得または設定します。</summary>
         public bool IsLicenseManagerTarget { get; set; }
 
-        /// <summary>フェイクライセンスモード（ライセンス管理サーバに接続せず <see cref="Licenses"/> を使う）かどうかを取得または設定します。
-        /// ライセンス設定ファイルには読み書きしません（ファイルの編集でライセンスの確認を迂回させないため）。</summary>
+        /// <summary>フェイクライセンスモード（ライセンス管理サーバに接続せず <see cref="Licenses"/> を使う）かどうかを取得します。
+        /// ライセンスの確認を迂回させないため、常に false です（ライセンス設定ファイルにも読み書きしません）。</summary>
         [JsonIgnore]
-        public bool UseFakeLicense { get; set; }
+        public bool UseFakeLicense => false;
 
         /// <summary>ライセンス管理サーバから取得したライセンス情報一覧を取得または設定します。</summary>
         public List<SubscriptionLicense> Licenses { get; set; } = new List<SubscriptionLicense>();

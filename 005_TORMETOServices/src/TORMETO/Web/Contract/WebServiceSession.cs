@@ -57,8 +57,8 @@ namespace TORMETO.Web.Contract
         /// <summary>認証で得たライセンスの一覧を取得します。</summary>
         public List<WebServiceLicense> Licenses { get; } = new List<WebServiceLicense>();
 
-        /// <summary>サービス認証された状態（認証トークンを保持している）かどうかを返します。</summary>
-        public bool IsServiceCertified => !string.IsNullOrEmpty(this.ServiceCertToken);
+        /// <summary>サービス認証された状態（認証トークンを保持し、認証を最後まで終えた）かどうかを返します。</summary>
+        public bool IsServiceCertified => !string.IsNullOrEmpty(this.ServiceCertToken) && this.ServiceCertLastRefreshTime != default(DateTime);
 
         /// <summary>
         /// 指定した種類のライセンスを設定します。既にある場合は値を置き換えます。
