@@ -80,7 +80,7 @@ namespace EDocConvert
 
                 var json = await response.Content.ReadAsJsonAsync().ConfigureAwait(false);
                 var user_id = json.Value<string>("user_id");
-                return await GetUserAsync(user_id).ConfigureAwait(false);
+                return await GetUserAsync(user_id, cancellationToken).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -123,11 +123,12 @@ namespace EDocConvert
                 // 器 ID → 器
                 var groups_by_id = groups.ToDictionary(g => g.id, g => g);
 
-                // 親器 ID から親器のパスを計算する
+                // 親器 ID から親器のパスを計算する（親が後に並んでいても、祖先の元の名前をたどる）
+                var names_by_id = groups.ToDictionary(g => g.id, g => g.name);
                 foreach (var g in groups)
                 {
-                    if (!string.IsNullOrEmpty(g.parent_id) && groups_by_id.TryGetValue(g.parent_id, out var p))
-                        g.name = p.name + "/" + g.name;
+                    for (var parent_id = g.parent_id; !string.IsNullOrEmpty(parent_id) && groups_by_id.TryGetValue(parent_id, out var p); parent_id = p.parent_id)
+                        g.name = names_by_id[p.id] + "/" + g.name;
                 }
 
                 return groups;

@@ -568,7 +568,7 @@ namespace EDocConvert
             try
             {
                 error = JsonConvert.DeserializeObject<TormetoErrorResponse>(res.message);
-                return true;
+                return error != null;
             }
             catch (Exception)
             {

@@ -71,7 +71,8 @@ namespace EDocConvert
         {
             var result = false;
 
-            DispatcherHelper.CheckBeginInvokeOnUI(() =>
+            // 答えを待つため、UI スレッドで同期的に実行する
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 result = TaskDialogWrapper.ShowQuestion(Window, message, windowTitle ?? Title, yesDefault ? 0 : 1);
             });

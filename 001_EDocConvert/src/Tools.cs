@@ -71,6 +71,10 @@ namespace EDocConvert
                 {
                     ShellOpenAs_RunDLL(owner, fileName);
                 }
+                else
+                {
+                    TaskDialogWrapper.ShowMessageBox(owner, e.Message, "エラー", TaskDialogIcon.Error, null);
+                }
             }
         }
 
@@ -87,13 +91,15 @@ namespace EDocConvert
                     var command = key.GetValue(null) as string;
                     if (string.IsNullOrEmpty(command)) return false;
 
-                    //%1を置換する
-                    command = command.Replace("%1", fileName);
+                    //実行ファイルと引数に分けて%1を置換する（コマンド シェルを通さないので、ファイル名の記号はそのまま渡る）
+                    command = Environment.ExpandEnvironmentVariables(command).Trim();
+                    var end = command.StartsWith("\"") ? command.IndexOf('"', 1) + 1 : command.IndexOf(' ');
+                    if (end <= 0) end = command.Length;
 
                     //起動する
                     var info = new ProcessStartInfo(
-                        Environment.ExpandEnvironmentVariables("%ComSpec%"),
-                        "/c " + command)
+                        command.Substring(0, end).Trim('"'),
+                        command.Substring(end).Trim().Replace("%1", fileName))
                     {
                         CreateNoWindow = true,
                         UseShellExecute = false,

@@ -276,7 +276,8 @@ ORDER BY CompanyCode, CompanyName, CompanyTerm, CompanyTermStart;
                 }
                 reader.Close();
 
-                // システムユーザーが利用可能な会社に絞る。
+                // システムユーザーが利用可能な会社に絞る（確かめられない会社は除き、最後にシステム領域へ戻る）。
+                var systemArea = connection.Database;
                 foreach (var item in items.ToArray())
                 {
                     try
@@ -289,8 +290,9 @@ ORDER BY CompanyCode, CompanyName, CompanyTerm, CompanyTermStart;
 		                        items.Remove(item);
                         }
                     }
-                    catch (Exception) { }
+                    catch (Exception) { items.Remove(item); }
                 }
+                connection.ChangeDatabase(systemArea);
                 return items;
             }
         }

@@ -432,6 +432,7 @@ namespace TORMETO.Services
 
 					this.AppInfo = commonUserInfo;
 					this.ModuleInfos = mergeUserInfo;
+					if (this.AppInfo == null) throw new TormetoServiceException(ServiceErrorType.AppNotAvailable);
 				}
 			}
 			catch (TormetoServiceException e)

@@ -23,7 +23,7 @@ namespace TORMETO.Services
             get { return m_Defaults; }
         }
 
-        private static readonly Dictionary<Keywords, string> m_Values = new Dictionary<Keywords, string>();
+        private readonly Dictionary<Keywords, string> m_Values = new Dictionary<Keywords, string>();
         /// <summary>
         /// 値リスト
         /// </summary>

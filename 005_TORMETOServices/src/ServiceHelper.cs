@@ -357,7 +357,7 @@ namespace TORMETO.Services {
             }
 
             lock (s_ValidServerCerts) {
-                if (s_ValidServerCerts.Any(x => x == cert.Subject)) {
+                if (s_ValidServerCerts.Any(x => x == cert.GetCertHashString())) {
                     return true;
                 }
 
@@ -380,7 +380,7 @@ namespace TORMETO.Services {
 
                 foreach (var cert2 in expectCerts) {
                     if (MatchServerCert(cert2, cert)) {
-                        s_ValidServerCerts.Add(cert.Subject);
+                        s_ValidServerCerts.Add(cert.GetCertHashString());
                         if (uri != null) {
                             AddValidHostName(uri.Host);
                         }

@@ -516,12 +516,17 @@ namespace TORMETO.Services
                 throw CreateException(ServiceErrorType.UserNotFound);
             return user;
         }
-        ServiceApp2 GetServiceApp2(CertServiceContext context)
+        ServiceApp2 GetServiceApp2(CertServiceContext context, bool retry = false)
         {
             var appResult = context.Certify.getServiceApp2(null, context.ServiceUserId, context.AppId);
             if (appResult == null)
                 throw CreateException(ServiceErrorType.AppNotAvailable);
             var appValidSession = appResult.validateSession;
+            if (appValidSession == false && !retry)
+            {
+                StartSession(context);
+                return GetServiceApp2(context, true);
+            }
             var app = appResult.serviceApp2;
             if (app == null || app.appid == null || app.appid.Trim() != context.AppId)
                 throw CreateException(ServiceErrorType.AppNotAvailable);

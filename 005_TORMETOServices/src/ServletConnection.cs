@@ -44,6 +44,7 @@ namespace TORMETO.Services
             }
             catch (WebException e)
             {
+                e.Response?.Close();
                 throw new TormetoServiceException(ServiceErrorType.PasswordWebException, e.Message);
             }
         }
@@ -68,11 +69,11 @@ namespace TORMETO.Services
             {
                 while (!reader.EndOfStream)
                 {
-                    string[] tokens = HttpUtility.UrlDecode(reader.ReadLine(), enc).Split('=');
+                    string[] tokens = reader.ReadLine().Split(new[] { '=' }, 2);
                     if (tokens.Length == 2)
                     {
-                        string name = tokens[0];
-                        string value = tokens[1];
+                        string name = HttpUtility.UrlDecode(tokens[0], enc);
+                        string value = HttpUtility.UrlDecode(tokens[1], enc);
                         // 同じ名前のヘッダ情報が複数含まれるケースの対応として、先勝ちとする
                         if (!retVal.ResponseValues.ContainsKey(name))
                         {

@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Security.Claims;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -18,37 +19,52 @@ using Xunit;
 
 namespace EDocConvert.Tests {
 	/// <summary>
-	/// 127.0.0.1 に立てた OpenID / Hub の応答役に対する TORMETO.Hub.Core のテストです。
+	/// 127.0.0.1 に立てた OpenID / Hub の応答役（HTTP と HTTPS）に対する TORMETO.Hub.Core のテストです。
 	/// </summary>
 	public sealed class HubTests : IDisposable {
 
 		const string c_ClientId = "test-client";
 		readonly HttpListener m_Listener = new HttpListener();
 		static readonly RSA s_Rsa = new RSACryptoServiceProvider( 2048 );
-		readonly string m_Base;
-		string m_Issuer;
+		readonly string m_Base, m_Secure;
+		string m_IssuerSuffix = "";
+		/// <summary>HTTPS の応答役の証明書（CN=127.0.0.1）と、それを Mono の利用者の信頼済みルートに置くファイル（名前は openssl x509 -hash の値）。</summary>
+		static readonly X509Certificate2 s_Certificate = new X509Certificate2( Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "Data", "hub-test.pfx" ), "" );
+		readonly string m_TrustFile = Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.ApplicationData ), ".mono", "new-certs", "Trust", "88d0bdcb.0" );
 		int m_Failures;
 		/// <summary>HTTP の待ちの上限（Hub の HttpClient は無期限に待つため）。</summary>
 		readonly CancellationToken m_Timeout = new CancellationTokenSource( TimeSpan.FromSeconds( 60 ) ).Token;
 
-		public HubTests() {
+		static int FreePort() {
 			var tcp = new TcpListener( IPAddress.Loopback, 0 );
 			tcp.Start();
-			m_Base = $"http://127.0.0.1:{( (IPEndPoint)tcp.LocalEndpoint ).Port}";
+			var port = ( (IPEndPoint)tcp.LocalEndpoint ).Port;
 			tcp.Stop();
-			m_Issuer = m_Base + "/auth";
+			return port;
+		}
+
+		public HubTests() {
+			m_Base = $"http://127.0.0.1:{FreePort()}";
+			m_Secure = $"https://127.0.0.1:{FreePort()}";
+			Directory.CreateDirectory( Path.GetDirectoryName( m_TrustFile ) );
+			File.WriteAllText( m_TrustFile, "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String( s_Certificate.RawData, Base64FormattingOptions.InsertLineBreaks ) + "\n-----END CERTIFICATE-----\n" );
+			typeof( HttpListener ).GetField( "certificate", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance ).SetValue( m_Listener, s_Certificate ); // Mono の HttpListener が HTTPS で使う証明書
 			m_Listener.Prefixes.Add( m_Base + "/" );
+			m_Listener.Prefixes.Add( m_Secure + "/" );
 			m_Listener.Start();
 			Task.Run( Serve );
 		}
 
-		public void Dispose() => m_Listener.Close();
+		public void Dispose() {
+			m_Listener.Close();
+			File.Delete( m_TrustFile );
+		}
 
 		async Task Serve() {
 			while ( true ) {
 				var context = await m_Listener.GetContextAsync();
 				try {
-					var (status, body) = Answer( context.Request.Url.AbsolutePath, new StreamReader( context.Request.InputStream ).ReadToEnd() );
+					var (status, body) = Answer( context.Request.Url.GetLeftPart( UriPartial.Authority ), context.Request.Url.AbsolutePath, new StreamReader( context.Request.InputStream ).ReadToEnd() );
 					var bytes = Encoding.UTF8.GetBytes( body );
 					context.Response.StatusCode = status;
 					context.Response.ContentType = "application/json";
@@ -60,16 +76,16 @@ namespace EDocConvert.Tests {
 			}
 		}
 
-		(int, string) Answer( string path, string form ) {
+		(int, string) Answer( string site, string path, string form ) {
 			var key = s_Rsa.ExportParameters( false );
 			switch ( path ) {
 				case "/auth/v1/.well-known/openid-configuration":
-					return (200, new JObject { ["issuer"] = m_Base + "/auth", ["jwks_uri"] = m_Base + "/auth/v1/jwks" }.ToString());
+					return (200, new JObject { ["issuer"] = site + "/auth", ["jwks_uri"] = site + "/auth/v1/jwks" }.ToString());
 				case "/auth/v1/jwks":
 					return (200, new JObject { ["keys"] = new JArray( new JObject { ["kty"] = "RSA", ["kid"] = "k1", ["use"] = "sig",
 						["n"] = Base64UrlEncoder.Encode( key.Modulus ), ["e"] = Base64UrlEncoder.Encode( key.Exponent ) } ) }.ToString());
 				case "/auth/v1/connect/Token":
-					var jwt = new JwtSecurityToken( m_Issuer, c_ClientId, new[] { new Claim( "nonce", "n1" ) }, DateTime.UtcNow, DateTime.UtcNow.AddHours( 1 ),
+					var jwt = new JwtSecurityToken( site + "/auth" + m_IssuerSuffix, c_ClientId, new[] { new Claim( "nonce", "n1" ) }, DateTime.UtcNow, DateTime.UtcNow.AddHours( 1 ),
 						new SigningCredentials( new RsaSecurityKey( s_Rsa ) { KeyId = "k1" }, SecurityAlgorithms.RsaSha256 ) );
 					return (200, new JObject { ["access_token"] = "good", ["refresh_token"] = "r2", ["expires_in"] = 3600,
 						["id_token"] = new JwtSecurityTokenHandler().WriteToken( jwt ) }.ToString());
@@ -85,22 +101,24 @@ namespace EDocConvert.Tests {
 			}
 		}
 
-		Task<TokenInfo> RefreshAsync( string nonce ) => OpenIdUtility.RefreshTokenAsync( m_Base + "/auth/v1", m_Base + "/auth", m_Base + "/g/api/v1",
-			new TokenInfo { client_id = c_ClientId, endpoint = m_Base, refresh_token = "r1", nonce = nonce }, "P10V01", "test", m_Timeout );
+		Task<TokenInfo> RefreshAsync( string site, string nonce ) => OpenIdUtility.RefreshTokenAsync( site + "/auth/v1", site + "/auth", site + "/g/api/v1",
+			new TokenInfo { client_id = c_ClientId, endpoint = site, refresh_token = "r1", nonce = nonce }, "P10V01", "test", m_Timeout );
 
 		[Fact]
 		public async Task RefreshToken_ValidatesIdTokenAndReadsLoginName() {
-			var token = await RefreshAsync( "n1" );
+			var token = await RefreshAsync( m_Secure, "n1" );
 			Assert.Equal( "good", token.access_token );
 			Assert.Equal( "yamada", token.login_name );
+			// 署名の鍵は平文の HTTP では受け取らない
+			await Assert.ThrowsAsync<TormetoHubAuthorizationException>( () => RefreshAsync( m_Base, "n1" ) );
 		}
 
 		[Theory]
 		[InlineData( "/other", "n1" )]
 		[InlineData( "", "n2" )]
 		public async Task RefreshToken_RefusesWrongIssuerOrNonce( string issuerSuffix, string nonce ) {
-			m_Issuer += issuerSuffix;
-			await Assert.ThrowsAsync<TormetoHubAuthorizationException>( () => RefreshAsync( nonce ) );
+			m_IssuerSuffix = issuerSuffix;
+			await Assert.ThrowsAsync<TormetoHubAuthorizationException>( () => RefreshAsync( m_Secure, nonce ) );
 		}
 
 		[Fact]
@@ -144,6 +162,14 @@ namespace EDocConvert.Tests {
 			Assert.True( TokenInfo.TryCreateEndpointUrl( "https://t1.hub.tormeto.jp/d/abc?x=1", out var url ) );
 			Assert.Equal( "https://t1.hub.tormeto.jp", url );
 			Assert.False( TokenInfo.TryCreateEndpointUrl( "http://t1.hub.tormeto.jp", out _ ) );
+		}
+
+		[Fact]
+		public void WithCookie_SendsTheValueAsIssued() {
+			var cookies = new CookieContainer();
+			cookies.Add( new Cookie( "token", "a+b/c==", "/", "t1.hub.tormeto.jp" ) );
+			var request = new HttpRequestMessage( HttpMethod.Get, "https://t1.hub.tormeto.jp/x" ).WithCookie( cookies );
+			Assert.Equal( "token=a+b/c==", Assert.Single( request.Headers.GetValues( "Cookie" ) ) );
 		}
 
 		[Fact]

@@ -83,6 +83,7 @@ namespace EDocConvert.Tests {
 			var manager = CreateManager( server );
 			manager.AppendCertParameter( "id", "11user" );
 			manager.AppendCertParameter( "pass", "p,w" );
+			CreateManager( server ); // 別のインスタンスを作っても、このインスタンスのパラメーターは消えない
 			var result = manager.Certify();
 			Assert.Equal( "cookie", result.CertCookie );
 			Assert.Equal( 20240401, result.CertDate );

@@ -36,8 +36,8 @@ namespace EDocConvert.Tests {
 
 		[Fact]
 		public void QueryBuilder_EncodesAddedValuesAndObjects() {
-			var query = new QueryBuilder().Add( "q", "a b&c" ).Add( "empty", "" ).Add( "n", "日本" ).ToString();
-			Assert.Equal( "q=a+b%26c&n=%e6%97%a5%e6%9c%ac", query );
+			var query = new QueryBuilder().Add( "q", "a b&c" ).Add( "empty", "" ).Add( "n", "日本" ).Add( "keep", "", false ).ToString();
+			Assert.Equal( "q=a+b%26c&n=%e6%97%a5%e6%9c%ac&keep=", query );
 			Assert.Equal( "Name=x%3dy&Count=3", QueryBuilder.Build( new { Name = "x=y", Count = 3, Empty = (string)null } ) );
 			Assert.Throws<ArgumentException>( () => new QueryBuilder().Add( "", "v" ) );
 		}

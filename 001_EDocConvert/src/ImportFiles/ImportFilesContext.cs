@@ -96,6 +96,11 @@ namespace EDocConvert.ImportFiles
 		public string ImportToFolderNodeId { get; set; }
 
 		/// <summary>
+		/// 割り当てを作ったときの eDOCX フォルダーの選択状態を取得または設定します（ページを作り直しても選択の変更を判定するため）。
+		/// </summary>
+		public string LastXFoldersChecked { get; set; }
+
+		/// <summary>
 		/// 領域ユーザーと TORMETO Hub ユーザーの割り当てを取得します。
 		/// </summary>
 		public ObservableCollection<UserMapViewModel> UserMaps { get; } = new ObservableCollection<UserMapViewModel>();

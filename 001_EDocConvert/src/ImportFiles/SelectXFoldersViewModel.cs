@@ -19,7 +19,6 @@ namespace EDocConvert.ImportFiles
 	public class SelectXFoldersViewModel : PageViewModelBase
 	{
 		private bool m_IsBusy;
-		private string m_LastChecked;
 
 		/// <summary>
 		/// インスタンスを初期化します。
@@ -71,10 +70,10 @@ namespace EDocConvert.ImportFiles
 
 			// 選択を変えたらユーザー・グループの割り当てを初期化する
 			var isChecked = string.Join(",", folders.Select(f => f.IsChecked));
-			if (m_LastChecked != isChecked)
+			if (context.LastXFoldersChecked != isChecked)
 			{
 				context.ClearMaps();
-				m_LastChecked = isChecked;
+				context.LastXFoldersChecked = isChecked;
 			}
 			Page.NavigationService.Navigate(new SelectHubFolderPage());
 		}

@@ -38,7 +38,7 @@ namespace System.Web {
 		public override string ToString() {
 			var query = this.m_Items.AllKeys
 				.SelectMany( key => m_Items.GetValues( key ), ( key, value ) => new { key, value } )
-				.Where( i => !string.IsNullOrEmpty( i.value ) )
+				.Where( i => i.value != null ) // 空の値は Add の ignoreEmptyValue で決める
 				.Select( i => System.Web.HttpUtility.UrlEncode( i.key ) + "=" + System.Web.HttpUtility.UrlEncode( i.value ) );
 			return string.Join( "&", query );
 		}

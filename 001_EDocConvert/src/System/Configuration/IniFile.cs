@@ -13,7 +13,7 @@ namespace System.Configuration
         /// <param name="val">設定する値</param>
         /// <param name="filePath">INIファイル名</param>
         [DllImport("kernel32", EntryPoint = "WritePrivateProfileString")]
-        private static extern long WritePrivateProfileString(string section, string key, string val, string filePath);
+        private static extern int WritePrivateProfileString(string section, string key, string val, string filePath);
 
         /// <summary>INIファイルの指定セクションの指定キー値を読み取る。</summary>
         /// <param name="section">セクション名</param>
@@ -50,7 +50,7 @@ namespace System.Configuration
             const int BufferSize = 1024 * 1024; // 1MB
             var bytes = new byte[BufferSize];
             GetPrivateProfileSection(section, bytes, BufferSize, this.FileName);
-            var data = Encoding.ASCII.GetString(bytes);
+            var data = Encoding.Default.GetString(bytes); // GetPrivateProfileSectionA は ANSI コード ページのバイト列を返す
             foreach (var i in data.Trim('\0').Split('\0'))
             {
                 var parts = i.Split(new[] { '=' }, 2);

@@ -157,6 +157,7 @@ namespace TORMETO.Hub
         {
             if (IsWaiting)
             {
+                DialogResult = DialogResult.None; // ボタンの DialogResult で閉じずに、ログイン処理の終了を待つ.
                 m_CancelSource.Cancel();
                 return;
             }

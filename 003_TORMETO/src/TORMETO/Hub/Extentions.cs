@@ -102,7 +102,7 @@ namespace TORMETO.Hub
             var cookieHeader = string.Join("; ", cookieContainer
                 .GetCookies(message.RequestUri)
                 .Cast<Cookie>()
-                .Select(cookie => HttpUtility.UrlEncode(cookie.Name) + "=" + HttpUtility.UrlEncode(cookie.Value)));
+                .Select(cookie => cookie.Name + "=" + cookie.Value));
             message.Headers.Add("Cookie", cookieHeader);
             return message;
         }

@@ -159,6 +159,7 @@ namespace TORMETO.Hub
                         if (retries >= MaxRetryCount)
                             throw new TormetoHubException(TormetoHubErrorCode.AuthorityError, "HTTP アクセス中に予期せぬエラーが発生しました。", unexpectedResponseCode: response.StatusCode);
                         Logger.Info("Retry HTTP " + request.Method.ToString() + " " + request.RequestUri.ToString() + "\n" + response.StatusCode);
+                        response.Dispose();
                     }
 
                     await Task.Delay(RetryInterval * retries, cancellationToken).ConfigureAwait(false);
@@ -209,6 +210,7 @@ namespace TORMETO.Hub
                         throw new TormetoHubException(TormetoHubErrorCode.HubApiInternalError, responseContent);
 
                     Logger.Info("Retry HTTP " + request.Method.ToString() + " " + request.RequestUri.ToString() + "\n" + responseContent);
+                    response.Dispose();
                     times++;
                     await Task.Delay(CalculatePollingTime(times), cancellationToken).ConfigureAwait(false);
                     continue;

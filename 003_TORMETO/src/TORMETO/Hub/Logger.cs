@@ -20,6 +20,7 @@ namespace TORMETO.Hub
 
         private static Logger s_Instance = null;
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static Logger GetInstance()
         {
             if (s_Instance == null)
@@ -78,7 +79,7 @@ namespace TORMETO.Hub
                 return m_TextWriter;
 
             Directory.CreateDirectory(Path.GetDirectoryName(LogFileName));
-            var writer = TextWriter.Synchronized(new StreamWriter(LogFileName, false, Encoding.UTF8));
+            var writer = TextWriter.Synchronized(new StreamWriter(LogFileName, true, Encoding.UTF8));
 
             var proc = Process.GetCurrentProcess();
             // ReSharper disable once UnusedVariable
@@ -200,6 +201,7 @@ namespace TORMETO.Hub
         }
 
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Dispose()
         {
             m_TextWriter?.Dispose();

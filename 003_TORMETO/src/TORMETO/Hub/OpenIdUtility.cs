@@ -255,7 +255,7 @@ namespace TORMETO.Hub
                 var configurationManager = new ConfigurationManager<OpenIdConnectConfiguration>(
                     Url.Combine(root_auth, ".well-known/openid-configuration"),
                     new OpenIdConnectConfigurationRetriever(),
-                    new HttpDocumentRetriever(httpClient) { RequireHttps = false });
+                    new HttpDocumentRetriever(httpClient) { RequireHttps = true });
                 var wellknown = await configurationManager.GetConfigurationAsync(cancellationToken);
 
                 var tokenHandler = new JwtSecurityTokenHandler();

@@ -256,15 +256,11 @@ namespace TORMETO.Hub
                 throw new OperationCanceledException(cancellationToken);
 
             var clientEndpoint = $"{tokenInfo.client_id}@{tokenInfo.endpoint}";
-            if (!s_AuthorizeSyncSemaphores.TryGetValue(clientEndpoint, out var semaphore))
-            {
-                semaphore = s_AuthorizeSyncSemaphores[clientEndpoint] = new SemaphoreSlim(1, 1);
-            }
+            var semaphore = s_AuthorizeSyncSemaphores.GetOrAdd(clientEndpoint, _ => new SemaphoreSlim(1, 1));
 
+            await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
-                semaphore.Wait();
-
                 // 認証済みかつ未検証かつ持っているトークンが invalid ならトークンを破棄
                 if (!string.IsNullOrEmpty(tokenInfo.access_token) && !tokenInfo.validated)
                 {
@@ -486,6 +482,10 @@ namespace TORMETO.Hub
                         {
                             throw new OperationCanceledException("認可が拒否されました。 (" + query["error"] + ")", cancellationToken);
                         }
+                    }
+                    else
+                    {
+                        context.Response.Close(); // favicon などの他の要求にも応答を返す
                     }
 
                     loopcount++;

@@ -41,7 +41,7 @@ namespace Ookii.Dialogs.Wpf
                 content = exception.Message;
             }
 
-            var dialog = new TaskDialogWrapper(
+            using var dialog = new TaskDialogWrapper(
                 content,
                 windowTitle,
                 new[] { new TaskDialogButton(ButtonType.Ok) }
@@ -66,7 +66,7 @@ namespace Ookii.Dialogs.Wpf
 
         public static bool ShowQuestion(Window window, string content, string windowTitle, int? defaultIndex = null)
         {
-            var dialog = new TaskDialogWrapper(content, windowTitle, new[]
+            using var dialog = new TaskDialogWrapper(content, windowTitle, new[]
                 {
                     new TaskDialogButton(ButtonType.Yes) { Default = defaultIndex == 0 },
                     new TaskDialogButton(ButtonType.No) { Default = defaultIndex == 1 }
