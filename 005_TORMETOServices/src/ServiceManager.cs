@@ -516,7 +516,11 @@ namespace TORMETO.Services
                 throw CreateException(ServiceErrorType.UserNotFound);
             return user;
         }
-        ServiceApp2 GetServiceApp2(CertServiceContext context, bool retry = false)
+        ServiceApp2 GetServiceApp2(CertServiceContext context)
+        {
+            return GetServiceApp2(context, false);
+        }
+        ServiceApp2 GetServiceApp2(CertServiceContext context, bool retry)
         {
             var appResult = context.Certify.getServiceApp2(null, context.ServiceUserId, context.AppId);
             if (appResult == null)
