@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -8,7 +9,7 @@ using System.Threading.Tasks;
 namespace System.Net.Http {
 	internal class ProgressableStreamContent : HttpContent {
 
-		public ProgressableStreamContent( System.IO.Stream content, System.IProgress<long> progress, System.Threading.CancellationToken cancellationToken = default( CancellationToken ) ) {
+		public ProgressableStreamContent( Stream content, IProgress<long> progress, CancellationToken cancellationToken = default( CancellationToken ) ) {
 
 			if ( content == null )
 				throw new ArgumentNullException( nameof( content ) );
@@ -18,13 +19,13 @@ namespace System.Net.Http {
 			this.CancellationToken = cancellationToken;
 		}
 
-		public System.IO.Stream Content { get; }
+		public Stream Content { get; }
 
-		System.IProgress<long> Progress { get; }
+		IProgress<long> Progress { get; }
 
 		public CancellationToken CancellationToken { get; }
 
-		protected override async Task SerializeToStreamAsync( System.IO.Stream stream, TransportContext context ) {
+		protected override async Task SerializeToStreamAsync( Stream stream, TransportContext context ) {
 
 			var buffer = new byte[ 1048576 ];
 			var bytesSent = 0L;
@@ -32,7 +33,7 @@ namespace System.Net.Http {
 			for ( var bytesRead = 0; ( bytesRead = await Content.ReadAsync( buffer, 0, buffer.Length ).ConfigureAwait( false ) ) > 0; ) {
 
 				if ( CancellationToken.IsCancellationRequested )
-					throw new System.ObjectDisposedException( "cancelled" );
+					throw new ObjectDisposedException( "cancelled" );
 
 				await stream.WriteAsync( buffer, 0, bytesRead, CancellationToken ).ConfigureAwait( false );
 				bytesSent += bytesRead;
