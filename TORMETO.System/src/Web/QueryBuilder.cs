@@ -39,7 +39,7 @@ namespace System.Web {
 			var query = this.m_Items.AllKeys
 				.SelectMany( key => m_Items.GetValues( key ), ( key, value ) => new { key, value } )
 				.Where( i => i.value != null ) // 空の値は Add の ignoreEmptyValue で決める
-				.Select( i => System.Web.HttpUtility.UrlEncode( i.key ) + "=" + System.Web.HttpUtility.UrlEncode( i.value ) );
+				.Select( i => HttpUtility.UrlEncode( i.key ) + "=" + HttpUtility.UrlEncode( i.value ) );
 			return string.Join( "&", query );
 		}
 
@@ -48,16 +48,16 @@ namespace System.Web {
 		public static string Build( object obj ) {
 			if ( obj == null )
 				throw new ArgumentNullException( nameof( obj ) );
-			var sb = new QueryBuilder();
+			var builder = new QueryBuilder();
 			foreach ( var prop in obj.GetType().GetProperties( BindingFlags.Instance | BindingFlags.Public ) ) {
 				try {
 					var name = prop.Name;
 					var value = $"{prop.GetValue( obj )}";
-					sb.Add( name, value );
+					builder.Add( name, value );
 				} catch {
 				}
 			}
-			return sb.ToString();
+			return builder.ToString();
 		}
 	}
 }
