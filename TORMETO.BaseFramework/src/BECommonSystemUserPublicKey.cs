@@ -140,7 +140,7 @@ namespace TORMETO.BaseFramework
             return BusinessEntityBase.ValidateItemHelper(throwOnError, delegate
             {
                 EntityValidator.CheckNull(userId, SystemUserIdCaption, tag);
-                EntityValidator.CheckLength(userId, 90, SystemUserIdCaption, tag);
+                EntityValidator.CheckLength(userId, BECommonSystemUser.UserIdLength, SystemUserIdCaption, tag);
                 EntityValidator.CheckEmpty(userId, SystemUserIdCaption, tag);
             });
         }

@@ -4,7 +4,7 @@ namespace TORMETO.BaseFramework
 {
     public class BECommonSystemUserPublicKeyCondition : BEConditionBase
     {
-        public BEConditionString SystemUserId { get; } = new BEConditionString(BECommonSystemUserPublicKey.SystemUserIdCaption, 90);
+        public BEConditionString SystemUserId { get; } = new BEConditionString(BECommonSystemUserPublicKey.SystemUserIdCaption, BECommonSystemUser.UserIdLength);
 
         public BEConditionString Sid { get; } = new BEConditionString(BECommonSystemUserPublicKey.SidCaption, BECommonSystemUserPublicKey.SidLength);
 
