@@ -167,7 +167,7 @@ namespace TORMETO.BaseFramework
         /// <returns></returns>
         public static BECommonAddinInfo FromAddinProgramInfo(AddinProgramInfo addin)
         {
-            BECommonAddinInfo ret = new BECommonAddinInfo()
+            return new BECommonAddinInfo()
             {
                 Id = addin.Id,
                 Name = addin.Name,
@@ -176,7 +176,6 @@ namespace TORMETO.BaseFramework
                 InstallDate = addin.InstallDate,
                 Status = AddinStatus.Available
             };
-            return ret;
         }
 
         /// <summary>
