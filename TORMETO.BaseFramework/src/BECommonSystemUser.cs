@@ -739,9 +739,9 @@ namespace TORMETO.BaseFramework
             string userId, string serverComputer, out string replacedUserId)
         {
             const string SeparatorStr = "\\";
-            var array = userId.Split(new string[] { SeparatorStr }, StringSplitOptions.RemoveEmptyEntries);
+            var parts = userId.Split(new string[] { SeparatorStr }, StringSplitOptions.RemoveEmptyEntries);
             replacedUserId = null;
-            if (array.Length != 2)
+            if (parts.Length != 2)
             {
                 return false;
             }
@@ -751,14 +751,14 @@ namespace TORMETO.BaseFramework
                 serverName = serverComputer;
             }
             if (string.Compare(
-                    array[0],
+                    parts[0],
                     serverName,
                     StringComparison.OrdinalIgnoreCase) != 0)
             {
                 return false;
             }
-            array[0] = "*";
-            replacedUserId = string.Join(SeparatorStr, array);
+            parts[0] = "*";
+            replacedUserId = string.Join(SeparatorStr, parts);
             return true;
         }
 
