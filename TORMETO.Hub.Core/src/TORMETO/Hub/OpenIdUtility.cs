@@ -37,7 +37,7 @@ namespace TORMETO.Hub
             {
                 var bin = new byte[bytes];
                 rng.GetBytes(bin);
-                return ToBase64UrlWithoutPaddhing(bin);
+                return ToBase64UrlWithoutPadding(bin);
             }
         }
 
@@ -50,7 +50,7 @@ namespace TORMETO.Hub
         {
             using (var hash = SHA256.Create())
             {
-                return ToBase64UrlWithoutPaddhing(hash.ComputeHash(
+                return ToBase64UrlWithoutPadding(hash.ComputeHash(
                     Encoding.ASCII.GetBytes(codeVerifier)));
             }
         }
@@ -60,7 +60,7 @@ namespace TORMETO.Hub
         /// </summary>
         /// <param name="bytes">バイト配列を指定します。</param>
         /// <returns>変換した文字列を返します。</returns>
-        public static string ToBase64UrlWithoutPaddhing(this byte[] bytes)
+        public static string ToBase64UrlWithoutPadding(this byte[] bytes)
         {
             if (bytes == null)
                 throw new ArgumentNullException(nameof(bytes));
@@ -174,10 +174,10 @@ namespace TORMETO.Hub
 
                             if (m.Success)
                             {
-                                var s = int.Parse(m.Groups["start"].Value);
-                                var e_ = int.Parse(m.Groups["end"].Value);
+                                var rangeStart = int.Parse(m.Groups["start"].Value);
+                                var rangeEnd = int.Parse(m.Groups["end"].Value);
 
-                                for (var i = s; i <= e_; i++)
+                                for (var i = rangeStart; i <= rangeEnd; i++)
                                 {
                                     reservedPorts.Add(i);
                                 }
@@ -273,7 +273,7 @@ namespace TORMETO.Hub
                         ValidateLifetime = true,
                         ClockSkew = TimeSpan.FromMinutes(2),
                     },
-                    out var t);
+                    out _);
             }
             catch (OperationCanceledException ex) when (ex.CancellationToken == cancellationToken)
             {
