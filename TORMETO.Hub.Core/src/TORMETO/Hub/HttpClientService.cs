@@ -79,20 +79,20 @@ namespace TORMETO.Hub
 
         public static Task<HttpResponseMessage> GetAsync(string requestUri, CancellationToken cancellationToken)
         {
-            var request = HttpClientService.Create(requestUri);
-            return request.GetAsync(requestUri, cancellationToken);
+            var client = HttpClientService.Create(requestUri);
+            return client.GetAsync(requestUri, cancellationToken);
         }
 
         public static Task<HttpResponseMessage> PostAsync(string requestUri, HttpContent content, CancellationToken cancellationToken)
         {
-            var request = HttpClientService.Create(requestUri);
-            return request.PostAsync(requestUri, content, cancellationToken);
+            var client = HttpClientService.Create(requestUri);
+            return client.PostAsync(requestUri, content, cancellationToken);
         }
 
         public static Task<HttpResponseMessage> PutAsync(string requestUri, HttpContent content, CancellationToken cancellationToken)
         {
-            var request = HttpClientService.Create(requestUri);
-            return request.PutAsync(requestUri, content, cancellationToken);
+            var client = HttpClientService.Create(requestUri);
+            return client.PutAsync(requestUri, content, cancellationToken);
         }
 
     }
