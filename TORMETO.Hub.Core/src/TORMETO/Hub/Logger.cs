@@ -152,7 +152,7 @@ namespace TORMETO.Hub
                 if (!string.IsNullOrEmpty(ex.StackTrace))
                 {
                     sb.AppendLine($"{space}StackTrace =");
-                    sb.AppendLine(s_rxHaed.Replace(ex.StackTrace.Trim(), space));
+                    sb.AppendLine(s_rxHead.Replace(ex.StackTrace.Trim(), space));
                 }
                 sb.AppendLine();
                 ex = ex.InnerException;
@@ -210,7 +210,7 @@ namespace TORMETO.Hub
 
         private TextWriter m_TextWriter = null;
 
-        private static readonly Regex s_rxHaed = new Regex(@"^\s*", RegexOptions.Multiline | RegexOptions.Compiled);
+        private static readonly Regex s_rxHead = new Regex(@"^\s*", RegexOptions.Multiline | RegexOptions.Compiled);
 
     }
 
