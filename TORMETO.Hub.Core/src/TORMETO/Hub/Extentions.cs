@@ -172,14 +172,14 @@ namespace TORMETO.Hub
 
             try
             {
-                var task1 = listener.GetContextAsync();
-                var task2 = new TaskCompletionSource<bool>();
-                using (cancellationToken.Register(s => ((TaskCompletionSource<bool>)s).TrySetResult(true), task2))
+                var contextTask = listener.GetContextAsync();
+                var cancelSource = new TaskCompletionSource<bool>();
+                using (cancellationToken.Register(s => ((TaskCompletionSource<bool>)s).TrySetResult(true), cancelSource))
                 {
-                    if (task1 != await Task.WhenAny(task1, task2.Task).ConfigureAwait(false))
+                    if (contextTask != await Task.WhenAny(contextTask, cancelSource.Task).ConfigureAwait(false))
                         throw new OperationCanceledException(cancellationToken);
                 }
-                return await task1.ConfigureAwait(false);
+                return await contextTask.ConfigureAwait(false);
             }
             catch (Exception)
             {
