@@ -72,13 +72,13 @@ namespace TORMETO.Hub
                 SitePatterns = list.ToArray();
 
                 var str = element?.XPathSelectElement("./setting[@name='MaxHttpRetryCount']/value")?.Value;
-                MaxHttpRetryCount = int.TryParse(str, out var n2) ? n2 : 5;
+                MaxHttpRetryCount = int.TryParse(str, out var maxHttpRetryCount) ? maxHttpRetryCount : 5;
 
                 str = element?.XPathSelectElement("./setting[@name='MaxHubApiInternalErrorRetryCount']/value")?.Value;
-                MaxHubApiInternalErrorRetryCount = int.TryParse(str, out var n3) ? n3 : -1;
+                MaxHubApiInternalErrorRetryCount = int.TryParse(str, out var maxHubApiInternalErrorRetryCount) ? maxHubApiInternalErrorRetryCount : -1;
 
                 str = element?.XPathSelectElement("./setting[@name='LogLevel']/value")?.Value;
-                LogLevel = Enum.TryParse<LogLevel>(str, out var n4) ? n4 : default(LogLevel);
+                LogLevel = Enum.TryParse<LogLevel>(str, out var logLevel) ? logLevel : default(LogLevel);
             }
             catch (InvalidOperationException)
             {
