@@ -109,8 +109,8 @@ namespace TORMETO.Hub
             var ownerFont = Owner?.Font;
             if (ownerFont is not null)
             {
-                var change = Math.Min(ownerFont.Size, 10F);
-                Font = new System.Drawing.Font(ownerFont.FontFamily, change, ownerFont.Style, ownerFont.Unit, ownerFont.GdiCharSet, ownerFont.GdiVerticalFont);
+                var fontSize = Math.Min(ownerFont.Size, 10F);
+                Font = new System.Drawing.Font(ownerFont.FontFamily, fontSize, ownerFont.Style, ownerFont.Unit, ownerFont.GdiCharSet, ownerFont.GdiVerticalFont);
             }
         }
 
@@ -139,7 +139,7 @@ namespace TORMETO.Hub
                 catch (TormetoHubAuthorizationException exception)
                 {
                     // 認証エラーの場合は、認証エラーの種別とエラー理由を表示する.
-                    System.Windows.Forms.MessageBox.Show(this, exception.ExpandMessage(1, "\n"), "認証エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show(this, exception.ExpandMessage(1, "\n"), "認証エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
                 catch (Exception)
                 {
@@ -169,7 +169,7 @@ namespace TORMETO.Hub
                     TokenInfo = tokenInfo;
                     tokenInfo.Save();
                 }
-                catch (System.Exception)
+                catch (Exception)
                 {
                 }
             }
