@@ -46,7 +46,7 @@ internal class AuthorizeDialogWpfViewModel : ViewModelBase
     public Window Window
     {
         get { return m_Window?.Target as Window; }
-        set { m_Window = (value is null) ? null : new System.WeakReference(value); }
+        set { m_Window = (value is null) ? null : new WeakReference(value); }
     }
 
     /// <summary>
