@@ -131,9 +131,9 @@ namespace TORMETO.Hub
 
             try
             {
-                var json_Unknown = Newtonsoft.Json.Linq.JObject.Parse(
+                var parsedJson = JObject.Parse(
                     AtomicFile.ReadText(GetCacheFileName(client_id), TimeSpan.FromMinutes(1)));
-                var json = (json_Unknown.GetType() != typeof(JObject)) ? new JObject() : json_Unknown;
+                var json = (parsedJson.GetType() != typeof(JObject)) ? new JObject() : parsedJson;
                 var tokens = new List<TokenInfo>();
                 var tokens_json = json["TokenInfo"] ?? new JObject();
 
@@ -144,7 +144,7 @@ namespace TORMETO.Hub
                         var tokenInfo = JsonConvert.DeserializeObject<TokenInfo>(prop.Value.ToString());
                         tokenInfo.client_id = client_id;
                         tokenInfo.endpoint = prop.Name;
-                        tokenInfo.validated = s_validatedAccessTokenHashs.TryGetValue(tokenInfo.access_token_hash ?? String.Empty, out bool b) ? b : false;
+                        tokenInfo.validated = s_validatedAccessTokenHashs.TryGetValue(tokenInfo.access_token_hash ?? String.Empty, out bool isValidated) ? isValidated : false;
                         tokens.Add(tokenInfo);
                     }
                     catch (Exception) { }
@@ -154,7 +154,7 @@ namespace TORMETO.Hub
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Trace.TraceError("{0}", ex.Message);
+                Trace.TraceError("{0}", ex.Message);
                 return Array.Empty<TokenInfo>();
             }
         }
@@ -192,13 +192,13 @@ namespace TORMETO.Hub
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             try
             {
-                json = Newtonsoft.Json.Linq.JObject.Parse(AtomicFile.ReadText(GetCacheFileName(client_id),
+                json = JObject.Parse(AtomicFile.ReadText(GetCacheFileName(client_id),
                     TimeSpan.FromMinutes(1)));
                 json = (json.GetType() != typeof(JObject)) ? new JObject() : json;
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Trace.TraceError("{0}", ex.Message);
+                Trace.TraceError("{0}", ex.Message);
                 json = new JObject();
             }
 
@@ -219,7 +219,7 @@ namespace TORMETO.Hub
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Trace.TraceError("{0}", ex.Message);
+                Trace.TraceError("{0}", ex.Message);
                 throw;
             }
         }
@@ -234,7 +234,7 @@ namespace TORMETO.Hub
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             try
             {
-                json = Newtonsoft.Json.Linq.JObject.Parse(AtomicFile.ReadText(GetCacheFileName(client_id),
+                json = JObject.Parse(AtomicFile.ReadText(GetCacheFileName(client_id),
                     TimeSpan.FromMinutes(1)));
 
                 if (json.GetType() != typeof(JObject))
@@ -244,7 +244,7 @@ namespace TORMETO.Hub
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Trace.TraceError("{0}", ex.Message);
+                Trace.TraceError("{0}", ex.Message);
                 return;
             }
 
@@ -254,13 +254,13 @@ namespace TORMETO.Hub
                 if (t == null) return;
                 t.Parent.Remove();
 
-                s_validatedAccessTokenHashs.TryRemove(access_token_hash ?? string.Empty, out bool b);
+                s_validatedAccessTokenHashs.TryRemove(access_token_hash ?? string.Empty, out _);
 
                 AtomicFile.WriteText(file, json.ToString(), TimeSpan.FromMinutes(1));
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Trace.TraceError("{0}", ex.Message);
+                Trace.TraceError("{0}", ex.Message);
                 throw;
             }
         }
