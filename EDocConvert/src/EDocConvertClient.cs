@@ -44,8 +44,8 @@ namespace EDocConvert
 
         private static string CreateUserAgent()
         {
-            var name = Assembly.GetExecutingAssembly().GetName().Version;
-            return string.Format("EDocConvert/{0}.{1}", name.Major, name.Minor);
+            var version = Assembly.GetExecutingAssembly().GetName().Version;
+            return string.Format("EDocConvert/{0}.{1}", version.Major, version.Minor);
         }
 
         public async Task<ResponseUser> GetUserAsync(string user_id, CancellationToken cancellationToken = default(CancellationToken), bool ignore_cancel_persistent = false)

@@ -178,11 +178,11 @@ namespace EDocConvert
         {
             var buff = new StringBuilder();
 
-            int level0 = 0;
+            int depth = 0;
             if (!string.IsNullOrEmpty(message))
             {
                 buff.AppendLine(prefix + message);
-                level0++;
+                depth++;
             }
 
             while (ex != null)
@@ -194,7 +194,7 @@ namespace EDocConvert
                 else if (ex is TormetoHubUriFormatException) { errorType = "[無効なURI] "; }
                 else                                     { errorType = $"[{ex.GetType()}] "; }
 
-                var levelPrefix = (level0++ > 0) ? "in " : string.Empty;
+                var levelPrefix = (depth++ > 0) ? "in " : string.Empty;
 
                 buff.Append(prefix + levelPrefix + errorType + ex.Message.Trim());
 

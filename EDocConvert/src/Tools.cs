@@ -118,8 +118,8 @@ namespace EDocConvert
 
         public static void HideMaximizeBox(IntPtr handle)
         {
-            var s = GetWindowLong(handle, GWL_STYLE);
-            SetWindowLong(handle, GWL_STYLE, s & (~WS_MAXIMIZEBOX));
+            var style = GetWindowLong(handle, GWL_STYLE);
+            SetWindowLong(handle, GWL_STYLE, style & (~WS_MAXIMIZEBOX));
         }
     }
 }

@@ -69,11 +69,11 @@ namespace EDocConvert.ImportFiles
 			}
 
 			// 選択を変えたらユーザー・グループの割り当てを初期化する
-			var isChecked = string.Join(",", folders.Select(f => f.IsChecked));
-			if (context.LastXFoldersChecked != isChecked)
+			var checkedStates = string.Join(",", folders.Select(f => f.IsChecked));
+			if (context.LastXFoldersChecked != checkedStates)
 			{
 				context.ClearMaps();
-				context.LastXFoldersChecked = isChecked;
+				context.LastXFoldersChecked = checkedStates;
 			}
 			Page.NavigationService.Navigate(new SelectHubFolderPage());
 		}

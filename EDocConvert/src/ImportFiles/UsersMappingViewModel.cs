@@ -244,11 +244,11 @@ WHERE FolderId IN (SELECT Id FROM #FolderId WHERE IsChecked = 1 OR IsChecked IS 
                 // TORMETOHub のユーザー情報を取得
                 var client = context.ConvertClient;
                 client.HubClient.ResetAuthorizeCanceled();
-                var responses = await client.GetUsersAsync(default(CancellationToken), true);
+                var hubUsers = await client.GetUsersAsync(default(CancellationToken), true);
                 var hubGroups = await client.GetHubGroupsAsync(default(CancellationToken), true);
                 context.HubUsers.Clear();
                 context.HubGroups.Clear();
-                context.HubUsers.AddRange(responses.OrderBy(user => user.preferred_username).ThenBy(user => user.email));
+                context.HubUsers.AddRange(hubUsers.OrderBy(user => user.preferred_username).ThenBy(user => user.email));
                 context.HubGroups.AddRange(hubGroups.OrderBy(g => g.name));
 
                 this.IsBusy = false;

@@ -460,8 +460,8 @@ namespace EDocConvert.RewriteLinkUrls
 
                             var query = HttpUtility.ParseQueryString(uri.Query);
                             var identityName = query["area"]?.Trim();
-                            int documentId = int.TryParse(query["docid"], out int v2) ? v2 : -1;
-                            var version = int.TryParse(query["ver"], out var v3) ? v3 : (int?)null;
+                            int documentId = int.TryParse(query["docid"], out int parsedDocumentId) ? parsedDocumentId : -1;
+                            var version = int.TryParse(query["ver"], out var parsedVersion) ? parsedVersion : (int?)null;
 
                             // NOTE: eDOC の URL ではデータ領域の識別名が省略されると *多分* 新データ領域を使うが、この作業用データベースでは無条件で *旧* データ領域それぞれと URL を照合してしまうため、omitIdentityName プロパティは使わない。
 

@@ -82,9 +82,9 @@ namespace EDocConvert.ValriVia
                 if (linkApp.DatabaseServerType != DatabaseServerType.SQLServer) return string.Empty;
 
                 const string regexPattern_Server_Instance = @"^(?<server>[^\\/]+)([\\/](?<instance>.*))?";
-                var regex = Regex.Match(linkApp.DatabaseInstance ?? string.Empty, regexPattern_Server_Instance);
-                var server = regex.Success ? regex.Groups["server"].Value : linkApp.DatabaseInstance;
-                var instance = regex.Success ? regex.Groups["instance"].Value : string.Empty;
+                var match = Regex.Match(linkApp.DatabaseInstance ?? string.Empty, regexPattern_Server_Instance);
+                var server = match.Success ? match.Groups["server"].Value : linkApp.DatabaseInstance;
+                var instance = match.Success ? match.Groups["instance"].Value : string.Empty;
                 // 表示内容を整える
                 var serverName = (server == "." || server.EqualsOrdinalIgnoreCase("(local)") || server.EqualsOrdinalIgnoreCase("localhost")) ? "ローカル" : server;
                 if (!string.IsNullOrEmpty(instance)) serverName += " (" + instance + ")";

@@ -86,10 +86,10 @@ namespace EDocConvert.ValriVia
         /// <returns>環境設定に記録された bool の値</returns>
         public bool GetBool(string sectionName, string entryName, bool defaultValue = false)
         {
-            var tri = GetEntries(sectionName, entryName)
+            var parsed = GetEntries(sectionName, entryName)
                 .Select(entry => new { success = bool.TryParse(entry.GetString(), out var value), value })
                 .LastOrDefault(x => x.success);
-            return tri?.value ?? defaultValue;
+            return parsed?.value ?? defaultValue;
         }
     }
 }

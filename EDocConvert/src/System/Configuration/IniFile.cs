@@ -51,9 +51,9 @@ namespace System.Configuration
             var bytes = new byte[BufferSize];
             GetPrivateProfileSection(section, bytes, BufferSize, this.FileName);
             var data = Encoding.Default.GetString(bytes); // GetPrivateProfileSectionA は ANSI コード ページのバイト列を返す
-            foreach (var i in data.Trim('\0').Split('\0'))
+            foreach (var entry in data.Trim('\0').Split('\0'))
             {
-                var parts = i.Split(new[] { '=' }, 2);
+                var parts = entry.Split(new[] { '=' }, 2);
                 var key = parts.ElementAtOrDefault(0) ?? string.Empty;
                 var value = parts.ElementAtOrDefault(1) ?? string.Empty;
                 if (!string.IsNullOrEmpty(key))
