@@ -11,7 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using EDocConvert.Models;
-using EnumValue = EDocConvert.Models.PermissionValue;
 
 namespace EDocConvert.ImportFiles
 {
@@ -60,27 +59,27 @@ namespace EDocConvert.ImportFiles
 
 				// インポート先フォルダのチェック
 				var permission = await context.ConvertClient.GetPermissionsAsync(new string[] { context.ImportToFolderNodeId }, 1);
-				if (permission.upload != EnumValue.all)
+				if (permission.upload != PermissionValue.all)
 				{
 					throw new InvalidOperationException("指定したフォルダへのアップロード権限がありません。");
 				}
-				if (permission.edit_property != EnumValue.all)
+				if (permission.edit_property != PermissionValue.all)
 				{
 					throw new InvalidOperationException("指定したフォルダへのプロパティの編集権限がありません。");
 				}
-				if (permission.edit_acl != EnumValue.all)
+				if (permission.edit_acl != PermissionValue.all)
 				{
 					throw new InvalidOperationException("指定したフォルダへのアクセス権限レベルの編集権限がありません。");
 				}
-				if (permission.create_folder != EnumValue.all)
+				if (permission.create_folder != PermissionValue.all)
 				{
 					throw new InvalidOperationException("指定したフォルダへのフォルダ作成権限がありません。");
 				}
-				if (permission.edit_property != EnumValue.all)
+				if (permission.edit_property != PermissionValue.all)
 				{
 					throw new InvalidOperationException("指定したフォルダへのプロパティの編集権限がありません。");
 				}
-				if (permission.edit_property != EnumValue.all)
+				if (permission.edit_property != PermissionValue.all)
 				{
 					throw new InvalidOperationException("指定したフォルダへのプロパティの編集権限がありません。");
 				}
