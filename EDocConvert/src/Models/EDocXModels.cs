@@ -1,5 +1,4 @@
 using Dapper.Contrib.Extensions;
-using EDocConvert.Models.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;

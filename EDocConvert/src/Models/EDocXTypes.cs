@@ -183,8 +183,3 @@ namespace EDocConvert.Models
         public string Name { get; set; }
     }
 }
-
-// EDocXModels.cs が using する名前空間
-namespace EDocConvert.Models.Json
-{
-}
