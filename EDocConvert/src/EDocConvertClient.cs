@@ -332,7 +332,7 @@ namespace EDocConvert
                             {
                                 try
                                 {
-                                    var client = TORMETO.Hub.HttpClientService.Create(new Uri(uploadUrl), false, false);
+                                    var client = HttpClientService.Create(new Uri(uploadUrl), false, false);
                                     var request = new HttpRequestMessage(HttpMethod.Put, uploadUrl)
                                     {
                                         Content = content,

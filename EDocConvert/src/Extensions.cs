@@ -466,8 +466,8 @@ namespace EDocConvert
             var match = Regex.Match(
                 url,
                 @"^(?<siteurl>https?://[^/]+)(?<path>.*?)(?<query>\?.*)?$",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase |
-                System.Text.RegularExpressions.RegexOptions.Compiled);
+                RegexOptions.IgnoreCase |
+                RegexOptions.Compiled);
 
             if (!match.Success)
                 return url;

@@ -17,7 +17,7 @@ namespace EDocConvert
         /// <summary>
         /// メインウインドウオブジェクトへの弱参照。
         /// </summary>
-        private System.WeakReference m_Window;
+        private WeakReference m_Window;
         /// <summary>
         /// インスタンスを初期化します。
         /// </summary>

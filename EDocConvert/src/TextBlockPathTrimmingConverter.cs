@@ -57,7 +57,7 @@ namespace EDocConvert
         /// <returns>
         /// 変換後の値。変換に失敗した場合は System.Windows.DependencyProperty.UnsetValue が返ります。
         /// </returns>
-        public object Convert(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
         {
             if (values.Length == 3)
             {
@@ -69,7 +69,7 @@ namespace EDocConvert
                     if (controlWidthValue is double)
                     {
                         controlWidth = (double)controlWidthValue;
-                        var textControl = values[2] as System.Windows.Controls.TextBlock;
+                        var textControl = values[2] as TextBlock;
                         if (textControl != null)
                         {
                             var trimmedFilePath = filePath;
@@ -87,7 +87,7 @@ namespace EDocConvert
                 }
             }
 
-            return System.Windows.DependencyProperty.UnsetValue;
+            return DependencyProperty.UnsetValue;
         }
 
         /// <summary>
@@ -108,7 +108,7 @@ namespace EDocConvert
         /// <returns>
         /// 変換後の値
         /// </returns>
-        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture)
+        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
         {
             throw new NotImplementedException();
         }
@@ -135,7 +135,7 @@ namespace EDocConvert
 
             var formattedText = new FormattedText(
                 str,
-                System.Globalization.CultureInfo.CurrentCulture,
+                CultureInfo.CurrentCulture,
                 textBlock.FlowDirection,
                 typeface,
                 textBlock.FontSize,
