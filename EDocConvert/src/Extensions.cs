@@ -448,7 +448,7 @@ namespace EDocConvert
         {
             await listView?.Dispatcher.BeginInvoke(new Action(() =>
             {
-                ((listView as DependencyObject).FlattenVisualTree().FirstOrDefault(obj => obj is ListViewItem) as ListViewItem)?.Focus();
+                (listView.FlattenVisualTree().FirstOrDefault(obj => obj is ListViewItem) as ListViewItem)?.Focus();
             }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         }
 

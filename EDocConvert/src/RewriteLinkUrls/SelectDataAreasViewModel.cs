@@ -220,7 +220,7 @@ namespace EDocConvert.RewriteLinkUrls
         /// </summary>
         private void ToContext()
         {
-            ((Button)this.Page.FindDefaultButton())?.Focus();
+            this.Page.FindDefaultButton()?.Focus();
 
             var context = RewriteLinkUrlsContext.Instance;
             context.SourceFileName = this.SourceFileName;
