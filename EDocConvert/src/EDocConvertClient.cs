@@ -514,8 +514,7 @@ namespace EDocConvert
                     throw await response.CreateExceptionAsync().ConfigureAwait(false);
 
                 var json = await response.Content.ReadAsJsonAsync().ConfigureAwait(false);
-                var permissions = json.ToObject<ResponsePermissions>();
-                return permissions;
+                return json.ToObject<ResponsePermissions>();
             }
             catch (Exception ex)
             {

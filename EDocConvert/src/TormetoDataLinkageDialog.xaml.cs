@@ -12,8 +12,7 @@ namespace EDocConvert
         {
             if (value is bool)
             {
-                var b = (bool)value;
-                return !b;
+                return !(bool)value;
             }
             return DependencyProperty.UnsetValue;
         }

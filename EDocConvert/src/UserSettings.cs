@@ -26,8 +26,7 @@ namespace EDocConvert
                 try { text = File.ReadAllText(FileName); }
                 catch (Exception) { }
             }
-            var us = JsonConvert.DeserializeObject<UserSettings>(!string.IsNullOrWhiteSpace(text) ? text : "{}");
-            return us ;
+            return JsonConvert.DeserializeObject<UserSettings>(!string.IsNullOrWhiteSpace(text) ? text : "{}");
         }
 
         public void Save()

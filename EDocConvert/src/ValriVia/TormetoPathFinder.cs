@@ -22,8 +22,7 @@ namespace EDocConvert.ValriVia
             var binPath = FindBinaryDirectory(homePath);
             if (string.IsNullOrEmpty(binPath)) throw new FileNotFoundException($"アプリケーションプログラムと同じ場所に環境設定ファイル '{"TORMETO.Application.config"}' が見つかりませんでした。");
 
-            var profilePath = Path.Combine(binPath, "TORMETO.Application.config");
-            return profilePath;
+            return Path.Combine(binPath, "TORMETO.Application.config");
 
         }
 
@@ -36,8 +35,7 @@ namespace EDocConvert.ValriVia
         {
             if (string.IsNullOrEmpty(appId)) throw new ArgumentException("アプリケーション識別IDを指定してください。");
 
-            var profilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TORMETO", appId, "CommonProfile.config");
-            return profilePath;
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TORMETO", appId, "CommonProfile.config");
         }
 
         /// <summary>
@@ -51,8 +49,7 @@ namespace EDocConvert.ValriVia
             if (string.IsNullOrEmpty(appId)) throw new ArgumentException("アプリケーション識別IDを指定してください。");
             if (string.IsNullOrEmpty(appAlias)) throw new ArgumentException("エディションを指定してください。");
 
-            var userProfilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TORMETO", appId, "@" + appAlias, "TORMETO.Application.config");
-            return userProfilePath;
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TORMETO", appId, "@" + appAlias, "TORMETO.Application.config");
         }
 
         /// <summary>
