@@ -44,8 +44,8 @@ namespace EDocConvert
 
         private static string CreateUserAgent()
         {
-            var name = Assembly.GetExecutingAssembly().GetName().Version;
-            return string.Format("EDocConvert/{0}.{1}", name.Major, name.Minor);
+            var version = Assembly.GetExecutingAssembly().GetName().Version;
+            return string.Format("EDocConvert/{0}.{1}", version.Major, version.Minor);
         }
 
         public async Task<ResponseUser> GetUserAsync(string user_id, CancellationToken cancellationToken = default(CancellationToken), bool ignore_cancel_persistent = false)
@@ -332,7 +332,7 @@ namespace EDocConvert
                             {
                                 try
                                 {
-                                    var client = TORMETO.Hub.HttpClientService.Create(new Uri(uploadUrl), false, false);
+                                    var client = HttpClientService.Create(new Uri(uploadUrl), false, false);
                                     var request = new HttpRequestMessage(HttpMethod.Put, uploadUrl)
                                     {
                                         Content = content,
@@ -514,8 +514,7 @@ namespace EDocConvert
                     throw await response.CreateExceptionAsync().ConfigureAwait(false);
 
                 var json = await response.Content.ReadAsJsonAsync().ConfigureAwait(false);
-                var permissions = json.ToObject<ResponsePermissions>();
-                return permissions;
+                return json.ToObject<ResponsePermissions>();
             }
             catch (Exception ex)
             {

@@ -448,7 +448,7 @@ namespace EDocConvert
         {
             await listView?.Dispatcher.BeginInvoke(new Action(() =>
             {
-                ((listView as DependencyObject).FlattenVisualTree().FirstOrDefault(obj => obj is ListViewItem) as ListViewItem)?.Focus();
+                (listView.FlattenVisualTree().FirstOrDefault(obj => obj is ListViewItem) as ListViewItem)?.Focus();
             }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         }
 
@@ -466,8 +466,8 @@ namespace EDocConvert
             var match = Regex.Match(
                 url,
                 @"^(?<siteurl>https?://[^/]+)(?<path>.*?)(?<query>\?.*)?$",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase |
-                System.Text.RegularExpressions.RegexOptions.Compiled);
+                RegexOptions.IgnoreCase |
+                RegexOptions.Compiled);
 
             if (!match.Success)
                 return url;
