@@ -209,7 +209,7 @@ ORDER BY GUser.UserId;
             await Task.Delay(1).ConfigureAwait(false);
             var sysInfo = await GetSystemInfoAsync(connection, appId).ConfigureAwait(false);
 
-            sysuserId = sysInfo.AppCertify == ApplicationCertifyType.Sql ? sysuserId : GetCurrentOSUserId();
+            sysuserId = sysInfo.AppCertify == ApplicationCertifyType.RDBMSAuth ? sysuserId : GetCurrentOSUserId();
             var sql = $@"
 SELECT GUser.UserId, GUser.Name, AUser.AccountUse, GUser.Salt, GUser.Password FROM Common_Global_SystemUser AS GUser
 INNER JOIN Common_App_SystemUser AS AUser ON AUser.UserId = GUser.UserId
@@ -233,11 +233,11 @@ WHERE GUser.UserId = @UserId AND GUser.AppCertify = @AppCertify AND AUser.AppId 
                 };
 
                 // アカウントが無効な場合は LogOn 失敗。
-                if (sysUser.AccountUse != AccountUse.Permitted)
+                if (sysUser.AccountUse != AccountUse.Valid)
                     throw new Exception($"ユーザー '{sysuserId}' のアカウントは現在無効です。");
 
                 // パスワードの判定
-                if (sysInfo.AppCertify == ApplicationCertifyType.Sql && !VerifySystemUserPassword(plainPassword, sysUser.Password, sysUser.Salt))
+                if (sysInfo.AppCertify == ApplicationCertifyType.RDBMSAuth && !VerifySystemUserPassword(plainPassword, sysUser.Password, sysUser.Salt))
                     throw new Exception($"ログインできません。ユーザーIDまたはパスワードが正しくありません。");
             }
         }

@@ -11,16 +11,6 @@ namespace TORMETO.BaseFramework
         OSAuth = 0,
         /// <summary>RDBMS認証（ユーザーIDとパスワードでログオン）</summary>
         RDBMSAuth = 1,
-        /// <summary>共通認証（OS認証と同じ）</summary>
-        Common = OSAuth,
-        /// <summary>Hub のユーザー（OS認証と同じ）</summary>
-        Hub = OSAuth,
-        /// <summary>個別認証（RDBMS認証と同じ）</summary>
-        Individual = RDBMSAuth,
-        /// <summary>単独のユーザー（RDBMS認証と同じ）</summary>
-        Standalone = RDBMSAuth,
-        /// <summary>SQL 認証（RDBMS認証と同じ）</summary>
-        Sql = RDBMSAuth,
     }
 
     /// <summary>
@@ -91,8 +81,6 @@ namespace TORMETO.BaseFramework
         NotSetting = 0,
         /// <summary>有効</summary>
         Valid = 1,
-        /// <summary>利用許可（有効と同じ）</summary>
-        Permitted = Valid,
     }
 
     /// <summary>

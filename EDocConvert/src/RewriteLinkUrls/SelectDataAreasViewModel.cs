@@ -246,8 +246,8 @@ namespace EDocConvert.RewriteLinkUrls
                     var systemInfo = await TormetoAppUtility.GetSystemInfoAsync(conn, app.AppId);
                     var userCode = systemInfo.AppCertify switch
                     {
-                        TORMETO.BaseFramework.ApplicationCertifyType.Standalone => context.UserId,
-                        TORMETO.BaseFramework.ApplicationCertifyType.Hub => TormetoAppUtility.GetCurrentOSUserId(),
+                        TORMETO.BaseFramework.ApplicationCertifyType.RDBMSAuth => context.UserId,
+                        TORMETO.BaseFramework.ApplicationCertifyType.OSAuth => TormetoAppUtility.GetCurrentOSUserId(),
                         _ => throw new NotSupportedException(),
                     };
                     var areas = (await TormetoAppUtility.GetAvailavleDataAreasAsync(conn, app.AppId, app.EDocLinkInfo.UnitId, userCode)).Select(area =>

@@ -136,12 +136,12 @@ namespace EDocConvert.RewriteLinkUrls
 					switch (systemInfo.AppCertify)
 					{
 						// 個別認証
-						case TORMETO.BaseFramework.ApplicationCertifyType.Individual:
+						case TORMETO.BaseFramework.ApplicationCertifyType.RDBMSAuth:
 							Page.NavigationService.Navigate(new LoginPage());
 							break;
 
 						// 共通認証
-						case TORMETO.BaseFramework.ApplicationCertifyType.Common:
+						case TORMETO.BaseFramework.ApplicationCertifyType.OSAuth:
 							await TormetoAppUtility.ValidateSystemUserAsync(conn, app.AppId, null, null);
 							Page.NavigationService.Navigate(new SelectDataAreasPage());
 							break;
