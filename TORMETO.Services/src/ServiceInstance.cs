@@ -716,25 +716,25 @@ namespace TORMETO.Services
             }
             switch (loginResult.status)
             {
-                case 2: // CertStatus 約款が簡慮されていませんで、ログインしなかった
+                case LoginStatus.CookieExpired: // CertStatus 約款が簡慮されていませんで、ログインしなかった
                     throw new TormetoServiceException(
                         ServiceErrorType.CookieExpired,
                         "103",
                         null
                     );
-                case 4: // CertStatus 保守時間内で、ログインしなかった
+                case LoginStatus.UseOverTime: // CertStatus 保守時間内で、ログインしなかった
                     throw new TormetoServiceException(
                         ServiceErrorType.UseOverTime,
                         "106",
                         null
                     );
-                case 5: // CertStatus ユーザーが存在しないのでログインする事ができなかった
+                case LoginStatus.UserNotFound: // CertStatus ユーザーが存在しないのでログインする事ができなかった
                     throw new TormetoServiceException(
                         ServiceErrorType.UserNotFound,
                         "107",
                         null
                     );
-                case 3: // CertStatus サービス時間が終了していたので、ログインしなかった
+                case LoginStatus.OutOfService: // CertStatus サービス時間が終了していたので、ログインしなかった
                     throw new TormetoServiceException(
                         ServiceErrorType.OutOfService,
                         "108",
@@ -746,7 +746,7 @@ namespace TORMETO.Services
                         "105",
                         null
                     );
-                case 1: // Success 認証が成功した
+                case LoginStatus.Success: // Success 認証が成功した
                     return new CertResult(loginResult);
             }
         }

@@ -422,15 +422,15 @@ namespace TORMETO.Services
             }
             switch (loginResult.status)
             {
-                case 2:
+                case LoginStatus.CookieExpired:
                     throw CreateException(ServiceErrorType.CookieExpired);
-                case 4:
+                case LoginStatus.UseOverTime:
                     throw CreateException(ServiceErrorType.UseOverTime);
-                case 5:
+                case LoginStatus.UserNotFound:
                     throw CreateException(ServiceErrorType.UserNotFound);
-                case 3:
+                case LoginStatus.OutOfService:
                     throw CreateException(ServiceErrorType.OutOfService);
-                case 1:
+                case LoginStatus.Success:
                     return new CertResult(loginResult);
                 case 0:
                 default:
