@@ -142,7 +142,7 @@ namespace TORMETO.Services
 				return true;
 			}
 			//認証サービスの認証パスワードが通常の場合は処理を継続
-			if ((int)passwordTypeResult.BusinessValue == 0) return true;
+			if (passwordTypeResult.BusinessValue == ServicePasswordType.Normal) return true;
 
 			//認証サービスの認証パスワードが通常以外の場合はメッセージを表示して処理を中断する
 			var message = new StringBuilder();
@@ -307,8 +307,8 @@ namespace TORMETO.Services
 			{
 				var partnerId = this.RegistrySetting.GetPartnerId("TORMETO");
 				string id = string.Empty, password = string.Empty;
-				if (builder.TryGetValue("ID", out object t1)) id = (string)t1;
-				if (builder.TryGetValue("Pass", out object t2)) password = (string)t2;
+				if (builder.TryGetValue("ID", out object idValue)) id = (string)idValue;
+				if (builder.TryGetValue("Pass", out object passValue)) password = (string)passValue;
 
 				// 認証ユーザー ID とパスワードの指定
 				this.ServiceManager.AppendCertParameter("partner", partnerId);
