@@ -206,9 +206,7 @@ namespace TORMETO.Services
 			var currentPassword = context.CurrentPassword;
 			var newPassword = context.NewPassword;
 
-			var result = CreatePasswordClient().ChangePassword(id, partnerId, currentPassword, newPassword);
-
-			return result;
+			return CreatePasswordClient().ChangePassword(id, partnerId, currentPassword, newPassword);
 		}
 
 		private bool CertifyWithNewPassword(CertPasswordContext context)
@@ -223,7 +221,7 @@ namespace TORMETO.Services
 			this.AppendAdditionalCertParameters();
 
 			this.CertResult = null;
-			this.CertResult = this.CertifyInHiddenForm(false, out var tmp_ExplicitRequired);
+			this.CertResult = this.CertifyInHiddenForm(false, out _);
 
 			return this.CertResult != null;
 		}
@@ -266,9 +264,7 @@ namespace TORMETO.Services
 				this.ServiceManager.AppendCertParameter("cookie", certCookie);
 				this.AppendAdditionalCertParameters();
 
-				var tmp_ExplicitRequired = false;
-				this.CertResult = this.CertifyInHiddenForm(true, out tmp_ExplicitRequired);
-				explictRequired = tmp_ExplicitRequired;
+				this.CertResult = this.CertifyInHiddenForm(true, out explictRequired);
 			}
 			else
 			{
@@ -375,7 +371,7 @@ namespace TORMETO.Services
 			Cursor.Current = Cursors.WaitCursor;
 			try
 			{
-				this.CertResult = this.CertifyCore(showExclamation, false, out bool tmp_ExplicitRequired);
+				this.CertResult = this.CertifyCore(showExclamation, false, out _);
 			}
 			finally
 			{
