@@ -14,13 +14,13 @@ namespace TORMETO.Services {
             WebRequest cWebReq = base.GetWebRequest(uri);
 
             //プロキシサーバー対応
-            TORMETO.BaseFramework.WebProxyConfiguration cProxyConfiguration = TORMETO.BaseFramework.WebProxyConfiguration.Load();
+            WebProxyConfiguration cProxyConfiguration = WebProxyConfiguration.Load();
             cProxyConfiguration.SetProxySettings(cWebReq);
-            HttpWebRequest cWebReq2 = cWebReq as HttpWebRequest;
-            if (cWebReq2 != null) {
-                cWebReq2.ServicePoint.UseNagleAlgorithm = false;
-                cWebReq2.ServicePoint.Expect100Continue = false;
-                cWebReq2.UserAgent = null;
+            HttpWebRequest cHttpWebReq = cWebReq as HttpWebRequest;
+            if (cHttpWebReq != null) {
+                cHttpWebReq.ServicePoint.UseNagleAlgorithm = false;
+                cHttpWebReq.ServicePoint.Expect100Continue = false;
+                cHttpWebReq.UserAgent = null;
             }
             return cWebReq;
         }
