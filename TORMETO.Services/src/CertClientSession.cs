@@ -511,7 +511,7 @@ namespace TORMETO.Services
 
             this.Sequence = appInfo.Sequence;
             this.DatabaseType = appInfo.DatabaseType ?? string.Empty;
-            this.ContractCompany = TORMETO.BaseFramework.CryptManager.EncodeBase64(appInfo.UserName ?? string.Empty);
+            this.ContractCompany = CryptManager.EncodeBase64(appInfo.UserName ?? string.Empty);
             this.SystemArea = appInfo.SystemAreaName ?? string.Empty;
 
             if (!moduleInfos.Any())

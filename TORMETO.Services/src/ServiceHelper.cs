@@ -845,7 +845,7 @@ namespace TORMETO.Services {
             s_HiddenForm.ShowInTaskbar = false;
             s_HiddenForm.Load +=
                 delegate (object sender, EventArgs e) {
-                    Microsoft.Win32.SystemEvents.PowerModeChanged += new Microsoft.Win32.PowerModeChangedEventHandler(SystemEvents_PowerModeChanged);
+                    SystemEvents.PowerModeChanged += new PowerModeChangedEventHandler(SystemEvents_PowerModeChanged);
                 };
             s_HiddenForm.Shown +=
                 delegate (object sender, EventArgs e) {
@@ -853,7 +853,7 @@ namespace TORMETO.Services {
                 };
             s_HiddenForm.FormClosing +=
                 delegate (object sender, FormClosingEventArgs e) {
-                    Microsoft.Win32.SystemEvents.PowerModeChanged -= new Microsoft.Win32.PowerModeChangedEventHandler(SystemEvents_PowerModeChanged);
+                    SystemEvents.PowerModeChanged -= new PowerModeChangedEventHandler(SystemEvents_PowerModeChanged);
                 };
             Application.Run(s_HiddenForm);
         }
@@ -930,10 +930,10 @@ namespace TORMETO.Services {
             }
         }
 
-        private static void SystemEvents_PowerModeChanged(object sender, Microsoft.Win32.PowerModeChangedEventArgs e) {
-            if (e.Mode == Microsoft.Win32.PowerModes.Suspend) {
+        private static void SystemEvents_PowerModeChanged(object sender, PowerModeChangedEventArgs e) {
+            if (e.Mode == PowerModes.Suspend) {
                 SuspendMonitoring();
-            } else if (e.Mode == Microsoft.Win32.PowerModes.Resume) {
+            } else if (e.Mode == PowerModes.Resume) {
                 ResumeMonitoring();
                 RaiseOperatingSystemResumed();
             }
@@ -977,7 +977,7 @@ namespace TORMETO.Services {
             TimeSpan dueTime = GetCloseRemaining();
 
             // DueTime が System.UInt32.MaxValue ミリ秒を超える場合は無期限とする。
-            if (dueTime.TotalMilliseconds > System.UInt32.MaxValue) {
+            if (dueTime.TotalMilliseconds > UInt32.MaxValue) {
                 dueTime = Timeout.InfiniteTimeSpan;
             }
 
@@ -1006,7 +1006,7 @@ namespace TORMETO.Services {
                 TimeSpan dueTime = GetCloseRemaining();
 
                 // DueTime が System.UInt32.MaxValue ミリ秒を超える場合は無期限とする。
-                if (dueTime.TotalMilliseconds > System.UInt32.MaxValue) {
+                if (dueTime.TotalMilliseconds > UInt32.MaxValue) {
                     dueTime = Timeout.InfiniteTimeSpan;
                 }
 

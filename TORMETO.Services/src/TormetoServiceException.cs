@@ -138,7 +138,7 @@ namespace TORMETO.Services
                     break;
 
                 case ServiceErrorType.ServiceMaintenanceSchduleNotFound:
-                    message = "サービスメンテナンス情報の接続先が見つかりません。" + System.Environment.NewLine + "接続先URLが間違っているか、サービスが停止している可能性があります。";
+                    message = "サービスメンテナンス情報の接続先が見つかりません。" + Environment.NewLine + "接続先URLが間違っているか、サービスが停止している可能性があります。";
                     break;
                 default:
                     message = "想定外のエラーが発生しました。";
@@ -147,7 +147,7 @@ namespace TORMETO.Services
 
             if (!String.IsNullOrEmpty(additional))
             {
-                message += System.Environment.NewLine + System.Environment.NewLine + "[エラーの詳細]" + System.Environment.NewLine + additional;
+                message += Environment.NewLine + Environment.NewLine + "[エラーの詳細]" + Environment.NewLine + additional;
             }
 
             return message;
@@ -157,7 +157,7 @@ namespace TORMETO.Services
         {
             public static String CreateLineText(params String[] lines)
             {
-                return String.Join(System.Environment.NewLine, lines);
+                return String.Join(Environment.NewLine, lines);
             }
         }
     }
