@@ -161,7 +161,7 @@ namespace TORMETO.Services {
 			}
 			SwitchableSources.Clear();
 			var primary = Path.Combine(BaseDirectory, "SaaS");
-			var sa = Path.Combine(BaseDirectory, "SaaSwitch");
+			var saaSwitch = Path.Combine(BaseDirectory, "SaaSwitch");
 			SwitchableSource primarySource = null;
 			//共同設定の既定契約ユーザーを読込み
 			if(Directory.Exists(primary)) {
@@ -172,8 +172,8 @@ namespace TORMETO.Services {
 				}
 			}
 			// 複数契約の場合は、契約ユーザーのフォルダを確認
-			if(Directory.Exists(sa)) {
-				foreach(var directory in Directory.GetDirectories(sa)) {
+			if(Directory.Exists(saaSwitch)) {
+				foreach(var directory in Directory.GetDirectories(saaSwitch)) {
 					Guid guid;
 					if(Guid.TryParse(new DirectoryInfo(directory).Name, out guid)) {
 						var source = new SwitchableSource(directory);
