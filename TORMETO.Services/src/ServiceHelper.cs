@@ -368,7 +368,6 @@ namespace TORMETO.Services {
                 }
 
                 var expectCerts = new List<byte[]>();
-                _ = (Path.GetDirectoryName(asm.Location));
 
                 expectCerts.AddRange(
                     new[] {
@@ -378,8 +377,8 @@ namespace TORMETO.Services {
                     }
                 );
 
-                foreach (var cert2 in expectCerts) {
-                    if (MatchServerCert(cert2, cert)) {
+                foreach (var expectCert in expectCerts) {
+                    if (MatchServerCert(expectCert, cert)) {
                         s_ValidServerCerts.Add(cert.GetCertHashString());
                         if (uri != null) {
                             AddValidHostName(uri.Host);
