@@ -117,34 +117,34 @@ namespace TORMETO.Services
 
             // 組み込まれているファイルから、クラスライブラリのバージョン(いまのところ2017.06)以降で使われる証明書を
             //  信頼済みとして取得する
-            var certPath = new List<byte[]>();
+            var trustedCerts = new List<byte[]>();
             {
                 byte[][] files = {Properties.Resources.TORMETO_SaaS_サーバー証明書,
                     Properties.Resources.TORMETO_SaaS_サーバー証明書2,
                     Properties.Resources.TORMETO_SaaS_サーバー証明書3};
 
-                certPath.AddRange(files);
+                trustedCerts.AddRange(files);
             }
             
             // 信頼する証明書のファイルを格納するローカルな場所を検索して、その証明書に含まれる情報を取得する。
-            Func<string, List<byte[]>> getStuffFromLocalFolder = pattern =>
+            Func<string, List<byte[]>> getCertsFromLocalFolder = pattern =>
             {
-                var x = new List<byte[]>();
+                var certs = new List<byte[]>();
                 // このアセンブリの場所ではなく、起動したexeと相対パスの場所
                 string[] files = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory,
                     pattern, SearchOption.TopDirectoryOnly);
                 foreach (string file in files)
                 {
-                    x.Add(File.ReadAllBytes(file));
+                    certs.Add(File.ReadAllBytes(file));
                 }
-                return x;
+                return certs;
             };
             // 信頼する証明書
-            certPath.AddRange(getStuffFromLocalFolder("*.crt"));
-            certPath.AddRange(getStuffFromLocalFolder("*.cer"));
+            trustedCerts.AddRange(getCertsFromLocalFolder("*.crt"));
+            trustedCerts.AddRange(getCertsFromLocalFolder("*.cer"));
 
             // サーバーから送られてきた証明書が、信頼済み証明書と一致するかを調べる
-            foreach (var parentCert in certPath)
+            foreach (var parentCert in trustedCerts)
             {
                 string thumbprintIssued = new X509Certificate(parentCert).GetCertHashString();
                 string thumbprintFromService = serverCert.GetCertHashString();
