@@ -142,7 +142,7 @@ namespace TORMETO.Services
 				return true;
 			}
 			//認証サービスの認証パスワードが通常の場合は処理を継続
-			if ((int)passwordTypeResult.BusinessValue == 0) return true;
+			if (passwordTypeResult.BusinessValue == ServicePasswordType.Normal) return true;
 
 			//認証サービスの認証パスワードが通常以外の場合はメッセージを表示して処理を中断する
 			var message = new StringBuilder();
@@ -206,9 +206,7 @@ namespace TORMETO.Services
 			var currentPassword = context.CurrentPassword;
 			var newPassword = context.NewPassword;
 
-			var result = CreatePasswordClient().ChangePassword(id, partnerId, currentPassword, newPassword);
-
-			return result;
+			return CreatePasswordClient().ChangePassword(id, partnerId, currentPassword, newPassword);
 		}
 
 		private bool CertifyWithNewPassword(CertPasswordContext context)
@@ -223,7 +221,7 @@ namespace TORMETO.Services
 			this.AppendAdditionalCertParameters();
 
 			this.CertResult = null;
-			this.CertResult = this.CertifyInHiddenForm(false, out var tmp_ExplicitRequired);
+			this.CertResult = this.CertifyInHiddenForm(false, out _);
 
 			return this.CertResult != null;
 		}
@@ -266,9 +264,7 @@ namespace TORMETO.Services
 				this.ServiceManager.AppendCertParameter("cookie", certCookie);
 				this.AppendAdditionalCertParameters();
 
-				var tmp_ExplicitRequired = false;
-				this.CertResult = this.CertifyInHiddenForm(true, out tmp_ExplicitRequired);
-				explictRequired = tmp_ExplicitRequired;
+				this.CertResult = this.CertifyInHiddenForm(true, out explictRequired);
 			}
 			else
 			{
@@ -307,8 +303,8 @@ namespace TORMETO.Services
 			{
 				var partnerId = this.RegistrySetting.GetPartnerId("TORMETO");
 				string id = string.Empty, password = string.Empty;
-				if (builder.TryGetValue("ID", out object t1)) id = (string)t1;
-				if (builder.TryGetValue("Pass", out object t2)) password = (string)t2;
+				if (builder.TryGetValue("ID", out object idValue)) id = (string)idValue;
+				if (builder.TryGetValue("Pass", out object passValue)) password = (string)passValue;
 
 				// 認証ユーザー ID とパスワードの指定
 				this.ServiceManager.AppendCertParameter("partner", partnerId);
@@ -375,7 +371,7 @@ namespace TORMETO.Services
 			Cursor.Current = Cursors.WaitCursor;
 			try
 			{
-				this.CertResult = this.CertifyCore(showExclamation, false, out bool tmp_ExplicitRequired);
+				this.CertResult = this.CertifyCore(showExclamation, false, out _);
 			}
 			finally
 			{

@@ -368,7 +368,6 @@ namespace TORMETO.Services {
                 }
 
                 var expectCerts = new List<byte[]>();
-                _ = (Path.GetDirectoryName(asm.Location));
 
                 expectCerts.AddRange(
                     new[] {
@@ -378,8 +377,8 @@ namespace TORMETO.Services {
                     }
                 );
 
-                foreach (var cert2 in expectCerts) {
-                    if (MatchServerCert(cert2, cert)) {
+                foreach (var expectCert in expectCerts) {
+                    if (MatchServerCert(expectCert, cert)) {
                         s_ValidServerCerts.Add(cert.GetCertHashString());
                         if (uri != null) {
                             AddValidHostName(uri.Host);
@@ -845,7 +844,7 @@ namespace TORMETO.Services {
             s_HiddenForm.ShowInTaskbar = false;
             s_HiddenForm.Load +=
                 delegate (object sender, EventArgs e) {
-                    Microsoft.Win32.SystemEvents.PowerModeChanged += new Microsoft.Win32.PowerModeChangedEventHandler(SystemEvents_PowerModeChanged);
+                    SystemEvents.PowerModeChanged += new PowerModeChangedEventHandler(SystemEvents_PowerModeChanged);
                 };
             s_HiddenForm.Shown +=
                 delegate (object sender, EventArgs e) {
@@ -853,7 +852,7 @@ namespace TORMETO.Services {
                 };
             s_HiddenForm.FormClosing +=
                 delegate (object sender, FormClosingEventArgs e) {
-                    Microsoft.Win32.SystemEvents.PowerModeChanged -= new Microsoft.Win32.PowerModeChangedEventHandler(SystemEvents_PowerModeChanged);
+                    SystemEvents.PowerModeChanged -= new PowerModeChangedEventHandler(SystemEvents_PowerModeChanged);
                 };
             Application.Run(s_HiddenForm);
         }
@@ -930,10 +929,10 @@ namespace TORMETO.Services {
             }
         }
 
-        private static void SystemEvents_PowerModeChanged(object sender, Microsoft.Win32.PowerModeChangedEventArgs e) {
-            if (e.Mode == Microsoft.Win32.PowerModes.Suspend) {
+        private static void SystemEvents_PowerModeChanged(object sender, PowerModeChangedEventArgs e) {
+            if (e.Mode == PowerModes.Suspend) {
                 SuspendMonitoring();
-            } else if (e.Mode == Microsoft.Win32.PowerModes.Resume) {
+            } else if (e.Mode == PowerModes.Resume) {
                 ResumeMonitoring();
                 RaiseOperatingSystemResumed();
             }
@@ -977,7 +976,7 @@ namespace TORMETO.Services {
             TimeSpan dueTime = GetCloseRemaining();
 
             // DueTime が System.UInt32.MaxValue ミリ秒を超える場合は無期限とする。
-            if (dueTime.TotalMilliseconds > System.UInt32.MaxValue) {
+            if (dueTime.TotalMilliseconds > UInt32.MaxValue) {
                 dueTime = Timeout.InfiniteTimeSpan;
             }
 
@@ -1006,7 +1005,7 @@ namespace TORMETO.Services {
                 TimeSpan dueTime = GetCloseRemaining();
 
                 // DueTime が System.UInt32.MaxValue ミリ秒を超える場合は無期限とする。
-                if (dueTime.TotalMilliseconds > System.UInt32.MaxValue) {
+                if (dueTime.TotalMilliseconds > UInt32.MaxValue) {
                     dueTime = Timeout.InfiniteTimeSpan;
                 }
 

@@ -117,34 +117,34 @@ namespace TORMETO.Services
 
             // 組み込まれているファイルから、クラスライブラリのバージョン(いまのところ2017.06)以降で使われる証明書を
             //  信頼済みとして取得する
-            var certPath = new List<byte[]>();
+            var trustedCerts = new List<byte[]>();
             {
                 byte[][] files = {Properties.Resources.TORMETO_SaaS_サーバー証明書,
                     Properties.Resources.TORMETO_SaaS_サーバー証明書2,
                     Properties.Resources.TORMETO_SaaS_サーバー証明書3};
 
-                certPath.AddRange(files);
+                trustedCerts.AddRange(files);
             }
             
             // 信頼する証明書のファイルを格納するローカルな場所を検索して、その証明書に含まれる情報を取得する。
-            Func<string, List<byte[]>> getStuffFromLocalFolder = pattern =>
+            Func<string, List<byte[]>> getCertsFromLocalFolder = pattern =>
             {
-                var x = new List<byte[]>();
+                var certs = new List<byte[]>();
                 // このアセンブリの場所ではなく、起動したexeと相対パスの場所
                 string[] files = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory,
                     pattern, SearchOption.TopDirectoryOnly);
                 foreach (string file in files)
                 {
-                    x.Add(File.ReadAllBytes(file));
+                    certs.Add(File.ReadAllBytes(file));
                 }
-                return x;
+                return certs;
             };
             // 信頼する証明書
-            certPath.AddRange(getStuffFromLocalFolder("*.crt"));
-            certPath.AddRange(getStuffFromLocalFolder("*.cer"));
+            trustedCerts.AddRange(getCertsFromLocalFolder("*.crt"));
+            trustedCerts.AddRange(getCertsFromLocalFolder("*.cer"));
 
             // サーバーから送られてきた証明書が、信頼済み証明書と一致するかを調べる
-            foreach (var parentCert in certPath)
+            foreach (var parentCert in trustedCerts)
             {
                 string thumbprintIssued = new X509Certificate(parentCert).GetCertHashString();
                 string thumbprintFromService = serverCert.GetCertHashString();
@@ -716,25 +716,25 @@ namespace TORMETO.Services
             }
             switch (loginResult.status)
             {
-                case 2: // CertStatus 約款が簡慮されていませんで、ログインしなかった
+                case LoginStatus.CookieExpired: // CertStatus 約款が簡慮されていませんで、ログインしなかった
                     throw new TormetoServiceException(
                         ServiceErrorType.CookieExpired,
                         "103",
                         null
                     );
-                case 4: // CertStatus 保守時間内で、ログインしなかった
+                case LoginStatus.UseOverTime: // CertStatus 保守時間内で、ログインしなかった
                     throw new TormetoServiceException(
                         ServiceErrorType.UseOverTime,
                         "106",
                         null
                     );
-                case 5: // CertStatus ユーザーが存在しないのでログインする事ができなかった
+                case LoginStatus.UserNotFound: // CertStatus ユーザーが存在しないのでログインする事ができなかった
                     throw new TormetoServiceException(
                         ServiceErrorType.UserNotFound,
                         "107",
                         null
                     );
-                case 3: // CertStatus サービス時間が終了していたので、ログインしなかった
+                case LoginStatus.OutOfService: // CertStatus サービス時間が終了していたので、ログインしなかった
                     throw new TormetoServiceException(
                         ServiceErrorType.OutOfService,
                         "108",
@@ -746,7 +746,7 @@ namespace TORMETO.Services
                         "105",
                         null
                     );
-                case 1: // Success 認証が成功した
+                case LoginStatus.Success: // Success 認証が成功した
                     return new CertResult(loginResult);
             }
         }
